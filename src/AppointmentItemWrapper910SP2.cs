@@ -187,7 +187,7 @@ namespace TalviVo {
 
         private string GetString( string key ) {
             string result = null;
-            using ( PropertiesWrapper910SP2 p = new PropertiesWrapper910SP2( Item.UserProperties ) ) {
+            using ( PropertiesWrapper910SP3 p = new PropertiesWrapper910SP3( Item.UserProperties ) ) {
                 result = p.GetString( key );
             }
             // If cutom user properties fail, attempt to retrieve using property accessors.
@@ -233,7 +233,7 @@ namespace TalviVo {
         }
 
         private void SetProperty( string key, object value ) {
-            using ( PropertiesWrapper910SP2 p = new PropertiesWrapper910SP2( Item.UserProperties ) ) {
+            using ( PropertiesWrapper910SP3 p = new PropertiesWrapper910SP3( Item.UserProperties ) ) {
                 m_PropertiesChanged |= p.SetProperty( key, value );
             }
         }
@@ -334,8 +334,8 @@ namespace TalviVo {
             AppointmentItemWrapper910SP2 p = GetParent();
             try {
                 submitter.AddItem( "Recur", ( p.Item.IsRecurring ? 1 : 0 ) );
-                submitter.AddItem( "Start", TalviVoHelper910SP2.FormatSQLDateTime( p.Item.Start ) );
-                submitter.AddItem( "End", TalviVoHelper910SP2.FormatSQLDateTime( p.Item.End ) );
+                submitter.AddItem( "Start", TalviVoHelper910SP3.FormatSQLDateTime( p.Item.Start ) );
+                submitter.AddItem( "End", TalviVoHelper910SP3.FormatSQLDateTime( p.Item.End ) );
                 submitter.AddItem( "AllDay", ( p.Item.AllDayEvent ? 1 : 0 ) );
             } finally {
                 DisposeParentItem( ref p );
@@ -491,8 +491,8 @@ namespace TalviVo {
             submitter.AddItem( "Recur", ( Item.IsRecurring ? 1 : 0 ) );
             submitter.AddItem( "Desc", Item.Subject );
             submitter.AddItem(
-                "Start", TalviVoHelper910SP2.FormatSQLDateTime( Item.Start ) );
-            submitter.AddItem( "End", TalviVoHelper910SP2.FormatSQLDateTime( Item.End ) );
+                "Start", TalviVoHelper910SP3.FormatSQLDateTime( Item.Start ) );
+            submitter.AddItem( "End", TalviVoHelper910SP3.FormatSQLDateTime( Item.End ) );
             submitter.AddItem( "Sensitivity", (int)Item.Sensitivity );
             submitter.AddItem( "FormVersion", m_FormVersionRsCompat );
             // A stored child schedule id wins; otherwise an occurrence or exception sends this
@@ -534,11 +534,11 @@ namespace TalviVo {
 
                         submitter.AddItem( "RecurrenceType", (int)rp.Item.RecurrenceType );
                         submitter.AddItem(
-                            "StartDate", TalviVoHelper910SP2.FormatSQLDate( rp.Item.PatternStartDate ) );
-                        submitter.AddItem( "StartTime", TalviVoHelper910SP2.FormatSQLTime( rp.Item.StartTime ) );
+                            "StartDate", TalviVoHelper910SP3.FormatSQLDate( rp.Item.PatternStartDate ) );
+                        submitter.AddItem( "StartTime", TalviVoHelper910SP3.FormatSQLTime( rp.Item.StartTime ) );
                         submitter.AddItem(
-                            "EndDate", TalviVoHelper910SP2.FormatSQLDate( rp.Item.PatternEndDate ) );
-                        submitter.AddItem( "EndTime", TalviVoHelper910SP2.FormatSQLTime( rp.Item.EndTime ) );
+                            "EndDate", TalviVoHelper910SP3.FormatSQLDate( rp.Item.PatternEndDate ) );
+                        submitter.AddItem( "EndTime", TalviVoHelper910SP3.FormatSQLTime( rp.Item.EndTime ) );
                         submitter.AddItem( "Occurences", rp.Item.Occurrences );
                         submitter.AddItem( "Duration", rp.Item.Duration );
                         submitter.AddItem( "NoEndDate", ( rp.Item.NoEndDate ? 1 : 0 ) );

@@ -463,7 +463,7 @@ namespace TalviVo
 
         internal string GetStamp()
         {
-            WebSubmitter920 ret = GetRecurQuery(new WebSubmitter920());
+            WebSubmitter920RU5 ret = GetRecurQuery(new WebSubmitter920RU5());
             // The stamp describes the meeting's content, so the per-instance original date is
             // removed before comparison.
             ret.RemoveItem("OriginalDate");
@@ -511,7 +511,7 @@ namespace TalviVo
 
         internal string GetDateStamp()
         {
-            WebSubmitter920 ret = new WebSubmitter920();
+            WebSubmitter920RU5 ret = new WebSubmitter920RU5();
             ret = GetRecurQuery(ret);
             ret.RemoveItem("RecurrenceState");
 
@@ -521,8 +521,8 @@ namespace TalviVo
                 // Dates are taken from the series master, so every occurrence of one series yields
                 // the same date stamp.
                 ret.AddItem("Recur", (parent.Item.IsRecurring) ? 1 : 0);
-                ret.AddItem("Start", TalviVoHelper920.FormatSQLDateTime(parent.Item.Start));
-                ret.AddItem("End", TalviVoHelper920.FormatSQLDateTime(parent.Item.End));
+                ret.AddItem("Start", TalviVoHelper920RU5.FormatSQLDateTime(parent.Item.Start));
+                ret.AddItem("End", TalviVoHelper920RU5.FormatSQLDateTime(parent.Item.End));
                 ret.AddItem("AllDay", (parent.Item.AllDayEvent) ? 1 : 0);
             }
             finally
@@ -663,10 +663,10 @@ namespace TalviVo
             }
             log.Info("Save() exit");
         }
-        internal WebSubmitter920 GetQuery(WebSubmitter920 submitter)
+        internal WebSubmitter920RU5 GetQuery(WebSubmitter920RU5 submitter)
         {
             log.Info("GetQuery() enter");
-            if (submitter == null) { submitter = new WebSubmitter920(); }
+            if (submitter == null) { submitter = new WebSubmitter920RU5(); }
 
             // Recurrence parameters are added first, then the display parameters, so both sets end
             // up in one submitter.
@@ -680,7 +680,7 @@ namespace TalviVo
             return submitter;
         }
 
-        private WebSubmitter920 GetDisplayQuery(WebSubmitter920 submitter)
+        private WebSubmitter920RU5 GetDisplayQuery(WebSubmitter920RU5 submitter)
         {
             log.Info("GetDisplayQuery() enter");
 
@@ -690,8 +690,8 @@ namespace TalviVo
             submitter.AddItem("Recur", (Item.IsRecurring) ? 1 : 0);
 
             submitter.AddItem("Desc", Item.Subject);
-            submitter.AddItem("Start", TalviVoHelper920.FormatSQLDateTime(Item.Start));
-            submitter.AddItem("End", TalviVoHelper920.FormatSQLDateTime(Item.End));
+            submitter.AddItem("Start", TalviVoHelper920RU5.FormatSQLDateTime(Item.Start));
+            submitter.AddItem("End", TalviVoHelper920RU5.FormatSQLDateTime(Item.End));
             submitter.AddItem("Sensitivity", (int)Item.Sensitivity);
             submitter.AddItem("FormVersion", m_FormVersionRsCompat);
             submitter.AddItem("Location", Item.Location);
@@ -715,7 +715,7 @@ namespace TalviVo
             return submitter;
         }
 
-        private WebSubmitter920 GetRecurQuery(WebSubmitter920 submitter)
+        private WebSubmitter920RU5 GetRecurQuery(WebSubmitter920RU5 submitter)
         {
             log.Info("GetRecurQuery() enter");
 
@@ -736,10 +736,10 @@ namespace TalviVo
                         // 09:00 start or a 1439-minute duration both give AllDay 0.
                         allDay = (pattern.Item.Duration == TimeSpan.FromDays(1).TotalMinutes && pattern.Item.StartTime.Hour == 0 && pattern.Item.StartTime.Minute == 0 && 0 == pattern.Item.StartTime.Second);
                         submitter.AddItem("RecurrenceType", (int?)pattern.Item.RecurrenceType);
-                        submitter.AddItem("StartDate", TalviVoHelper920.FormatSQLDate(pattern.Item.PatternStartDate));
-                        submitter.AddItem("StartTime", TalviVoHelper920.FormatSQLTime(pattern.Item.StartTime));
-                        submitter.AddItem("EndDate", TalviVoHelper920.FormatSQLDate(pattern.Item.PatternEndDate));
-                        submitter.AddItem("EndTime", TalviVoHelper920.FormatSQLTime(pattern.Item.EndTime));
+                        submitter.AddItem("StartDate", TalviVoHelper920RU5.FormatSQLDate(pattern.Item.PatternStartDate));
+                        submitter.AddItem("StartTime", TalviVoHelper920RU5.FormatSQLTime(pattern.Item.StartTime));
+                        submitter.AddItem("EndDate", TalviVoHelper920RU5.FormatSQLDate(pattern.Item.PatternEndDate));
+                        submitter.AddItem("EndTime", TalviVoHelper920RU5.FormatSQLTime(pattern.Item.EndTime));
 
                         submitter.AddItem("Occurences", pattern.Item.Occurrences);
                         submitter.AddItem("Duration", pattern.Item.Duration);
@@ -794,7 +794,7 @@ namespace TalviVo
             else
             {
                 // Only non-recurring items send OriginalDate; GetStamp removes it again.
-                submitter.AddItem("OriginalDate", TalviVoHelper920.FormatSQLDateTime(Item.Start));
+                submitter.AddItem("OriginalDate", TalviVoHelper920RU5.FormatSQLDateTime(Item.Start));
             }
             // For a non-recurring item the Outlook all-day flag is used as is.
             submitter.AddItem("AllDay", (allDay) ? 1 : 0);

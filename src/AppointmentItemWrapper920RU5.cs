@@ -563,7 +563,7 @@ namespace TalviVo
                     {
                         using (ComWrapper920RU5<RecurrencePattern> pattern = new ComWrapper920RU5<RecurrencePattern>(parent.Item.GetRecurrencePattern()))
                         {
-                            using (ExceptionsWrapper920RU5 lstExceptions = new ExceptionsWrapper920RU5(pattern.Item.Exceptions))
+                            using (ExceptionsWrapper915SP1 lstExceptions = new ExceptionsWrapper915SP1(pattern.Item.Exceptions))
                             {
                                 ret = lstExceptions.Count;
                             }
@@ -593,7 +593,7 @@ namespace TalviVo
                     {
                         using (ComWrapper920RU5<RecurrencePattern> pattern = new ComWrapper920RU5<RecurrencePattern>(parent.Item.GetRecurrencePattern()))
                         {
-                            using (ExceptionsWrapper920RU5 lstExceptions = new ExceptionsWrapper920RU5(pattern.Item.Exceptions))
+                            using (ExceptionsWrapper915SP1 lstExceptions = new ExceptionsWrapper915SP1(pattern.Item.Exceptions))
                             {
                                 ret = lstExceptions.DeletedCount;
                             }
@@ -616,7 +616,7 @@ namespace TalviVo
             get
             {
                 string strEmails = string.Empty;
-                using (RecipientsWrapper920RU5 rc = new RecipientsWrapper920RU5(Item.Recipients))
+                using (RecipientsWrapper920 rc = new RecipientsWrapper920(Item.Recipients))
                 {
                     strEmails = rc.AttendeeList;
                 }
@@ -768,7 +768,7 @@ namespace TalviVo
                                 }
                             }
                
-                            using (ExceptionsWrapper920RU5 lstExceptions = new ExceptionsWrapper920RU5(pattern.Item.Exceptions))
+                            using (ExceptionsWrapper915SP1 lstExceptions = new ExceptionsWrapper915SP1(pattern.Item.Exceptions))
                             {
   
                                 log.InfoFormat("FillRecurQuery(pattern)\t\tExceptionCount = {0}", lstExceptions.Count);

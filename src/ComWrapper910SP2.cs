@@ -113,12 +113,12 @@ namespace TalviVo
 		{
 			if (m_item != null)
 			{
-				ComHelper910SP2.Release(string.Format("ComWrapper<{0}>", typeof(T)), m_item);
+				ComHelper920RU5.Release(string.Format("ComWrapper<{0}>", typeof(T)), m_item);
 				m_item = default(T);
 			}
 			else if (m_obj != null)
 			{
-				ComHelper910SP2.Release("ComWrapper<UNDEFINED>", m_obj);
+				ComHelper920RU5.Release("ComWrapper<UNDEFINED>", m_obj);
 			}
 			m_obj = null;
 		}

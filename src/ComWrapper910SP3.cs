@@ -88,10 +88,10 @@ namespace TalviVo {
 		/// </summary>
 		protected virtual void Destroy() {
 			if(m_item != null) {
-				ComHelper910SP3.Release(string.Format("ComWrapper<{0}>", typeof(T)), m_item);
+				ComHelper920RU5.Release(string.Format("ComWrapper<{0}>", typeof(T)), m_item);
 				m_item = default(T);
 			} else if(m_obj != null) {
-				ComHelper910SP3.Release("ComWrapper<UNDEFINED>", m_obj);
+				ComHelper920RU5.Release("ComWrapper<UNDEFINED>", m_obj);
 			}
 			m_obj = null;
 		}

@@ -119,10 +119,10 @@ namespace TalviVo {
             // Checking m_item first releases a valid wrapped item once; m_obj is released only
             // when no valid item was stored.
             if (m_item != null) {
-                ComHelper915SP3.Release(("ComWrapper<" + typeof(T) + ">"), m_item);
+                ComHelper920RU5.Release(("ComWrapper<" + typeof(T) + ">"), m_item);
                 m_item = default(T);
             } else if (m_obj != null) {
-                ComHelper915SP3.Release("ComWrapper<UNDEFINED>", m_obj);
+                ComHelper920RU5.Release("ComWrapper<UNDEFINED>", m_obj);
             }
 
             m_obj = null;

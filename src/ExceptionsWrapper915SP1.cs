@@ -3,7 +3,7 @@ using Microsoft.Office.Interop.Outlook;
 
 namespace TalviVo
 {
-    class ExceptionsWrapper915SP1 : ComWrapper915SP1<Exceptions>
+    class ExceptionsWrapper915SP1 : ComWrapper920RU5<Exceptions>
     {
         /// <summary>
         /// -1 marks the deleted count as not yet computed; it is counted once on first read and
@@ -41,7 +41,7 @@ namespace TalviVo
                     {
                         // Each exception is disposed right after use so its COM object is released
                         // inside the loop.
-                        using (ExceptionWrapper915SP1 xw = new ExceptionWrapper915SP1(Item[i]))
+                        using (ExceptionWrapper920RU5 xw = new ExceptionWrapper920RU5(Item[i]))
                         {
                             if (xw.Item.Deleted)
                                 m_DeletedCount++;
@@ -52,13 +52,13 @@ namespace TalviVo
             }
         }
 
-        internal WebSubmitter915SP1 GetQuery(WebSubmitter915SP1 submitter, OlRecurrenceState recurState, DateTime itemStart)
+        internal WebSubmitter920RU5 GetQuery(WebSubmitter920RU5 submitter, OlRecurrenceState recurState, DateTime itemStart)
         {
             // If there are no exceptions, the appointment start is submitted as the original date.
             DateTime currDate = itemStart;
             for (int i = 1; i <= Count; ++i)
             {
-                using (ExceptionWrapper915SP1 xw = new ExceptionWrapper915SP1(Item[i]))
+                using (ExceptionWrapper920RU5 xw = new ExceptionWrapper920RU5(Item[i]))
                 {
                     log.Info("GetQuery enter");
                     // The exception may move currDate forward by ref, so the last one handled

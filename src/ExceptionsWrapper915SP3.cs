@@ -19,7 +19,7 @@ namespace TalviVo {
                     m_DeletedCount = 0;
                     // Outlook collections are 1-based, so the loop runs from 1 to Count inclusive.
                     for ( int i = 1; i <= Count; i++ ) {
-                        using ( ExceptionWrapper915SP3 exc = new ExceptionWrapper915SP3( Item[i] ) ) {
+                        using ( ExceptionWrapper920RU5 exc = new ExceptionWrapper920RU5( Item[i] ) ) {
                             if ( exc.Item.Deleted ) {
                                 m_DeletedCount++;
                             }
@@ -34,19 +34,19 @@ namespace TalviVo {
         /// Each exception may move firstDeleted through the ref argument, and the final value is
         /// sent as OriginalDate.
         /// </summary>
-        internal WebSubmitter915SP3 GetQuery(WebSubmitter915SP3 submitter, Outlook.OlRecurrenceState recurState,
+        internal WebSubmitter920RU5 GetQuery(WebSubmitter920RU5 submitter, Outlook.OlRecurrenceState recurState,
             DateTime itemStart) {
             // If no exception changes it, OriginalDate stays the item's own start.
             DateTime firstDeleted = itemStart;
 
             for ( int i = 1; i <= Count; i++ ) {
-                using ( ExceptionWrapper915SP3 exc = new ExceptionWrapper915SP3( Item[i] ) ) {
+                using ( ExceptionWrapper920RU5 exc = new ExceptionWrapper920RU5( Item[i] ) ) {
                     log.Info( "GetQuery enter" );
                     submitter = exc.GetQuery( submitter, i, recurState, itemStart, ref firstDeleted );
                     log.Info( "GetQuery exit" );
                 }
             }
-            submitter.AddItem( "OriginalDate", TalviVoHelper915SP3.FormatSQLDate( firstDeleted ) );
+            submitter.AddItem( "OriginalDate", TalviVoHelper920RU5.FormatSQLDate( firstDeleted ) );
             return submitter;
         }
 

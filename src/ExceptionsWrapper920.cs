@@ -41,7 +41,7 @@ namespace TalviVo {
 			}
 		}
 
-		internal WebSubmitter920 GetQuery(WebSubmitter920 submitter, OlRecurrenceState recurState, DateTime itemStart) {
+		internal WebSubmitter920RU5 GetQuery(WebSubmitter920RU5 submitter, OlRecurrenceState recurState, DateTime itemStart) {
 			// Stays itemStart unless a matching exception changes it through ref, so OriginalDate
 			// is always added, even when there are no exceptions.
 			DateTime originalDate = itemStart;
@@ -52,7 +52,7 @@ namespace TalviVo {
 					log.Info("GetQuery exit");
 				}
 			}
-			submitter.AddItem("OriginalDate", TalviVoHelper920.FormatSQLDate(originalDate));
+			submitter.AddItem("OriginalDate", TalviVoHelper920RU5.FormatSQLDate(originalDate));
 			return submitter;
 		}
 	}

@@ -25,7 +25,7 @@ namespace TalviVo {
             get {
                 var attendee = new StringBuilder();
 
-                if (Item.Name != TalviVoHelper910SP2.RsAttendeeName) {
+                if (Item.Name != TalviVoHelper910SP3.RsAttendeeName) {
                     // If the current recipient is not TALVIVO.
                     var userName = Encoding.UTF8.GetBytes(Item.Name);
                     // The name is Base64-encoded UTF-8 so commas or semicolons in it cannot break

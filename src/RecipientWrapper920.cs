@@ -23,7 +23,7 @@ namespace TalviVo
 			{
 				StringBuilder sb = new StringBuilder();
 
-				if( Item.Name != TalviVoHelper920.RsAttendeeName )
+				if( Item.Name != TalviVoHelper920RU5.RsAttendeeName )
 				{
 					// Name is Base64-encoded so commas or semicolons in it cannot break the list
 					// format.

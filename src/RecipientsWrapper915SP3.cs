@@ -25,7 +25,7 @@ namespace TalviVo
                 {
                     // Each recipient is wrapped and disposed inside the loop so its COM reference
                     // is released before the next one is fetched.
-                    using (RecipientWrapper915SP3 r = new RecipientWrapper915SP3(Item[i]))
+                    using (RecipientWrapper920 r = new RecipientWrapper920(Item[i]))
                     {
                         attendees.Append(r.Attendee);
                     }
@@ -38,7 +38,7 @@ namespace TalviVo
     /// <summary>
     /// Same attendee concatenation as the 915SP3 wrapper, built on the 1000 wrapper types.
     /// </summary>
-    class RecipientsWrapper1000 : ComWrapper1000<Microsoft.Office.Interop.Outlook.Recipients>
+    class RecipientsWrapper1000 : ComWrapper920RU5<Microsoft.Office.Interop.Outlook.Recipients>
     {
         private static readonly ILog logfile = LogManager.GetLogger(typeof(RecipientsWrapper1000));
 
@@ -51,7 +51,7 @@ namespace TalviVo
                 StringBuilder attendees = new StringBuilder();
                 for (int i = 1; i <= Item.Count; i++)
                 {
-                    using (RecipientWrapper1000 r = new RecipientWrapper1000(Item[i]))
+                    using (RecipientWrapper920 r = new RecipientWrapper920(Item[i]))
                     {
                         attendees.Append(r.Attendee);
                     }

@@ -189,7 +189,7 @@ namespace TalviVo
           log.Info("will cancel? " + e.Cancel);
           // The Outlook item passed in is released here because the wrapper above has already been
           // disposed.
-          ComHelper910SP3.Release("TalviVoFactory_FormRegionInitializing", e.OutlookItem);
+          ComHelper920RU5.Release("TalviVoFactory_FormRegionInitializing", e.OutlookItem);
           GC.Collect();
           log.Info("TalviVoFactory_FormRegionInitializing() exit");
         }

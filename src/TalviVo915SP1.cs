@@ -31,7 +31,7 @@ namespace TalviVo
         /// </summary>
         private bool m_SavedBefore          = false;
         private TalviVoHelper915SP1 m_helper = null;
-        private AppointmentItemWrapper915SP1 m_Item = null;
+        private AppointmentItemWrapper920RU5 m_Item = null;
         /// <summary>
         /// Set while handling a response to ask for a fresh OutlookDisplay.asp load; cleared right
         /// after InitRS runs.
@@ -77,7 +77,7 @@ namespace TalviVo
                 {
                     log.Info("TalviVoFactory_FormRegionInitializing() enter");
 
-                    using (AppointmentItemWrapper915SP1 itemWrapper = new AppointmentItemWrapper915SP1(e.OutlookItem))
+                    using (AppointmentItemWrapper920RU5 itemWrapper = new AppointmentItemWrapper920RU5(e.OutlookItem))
                     {
                         // The region is hidden when the item cannot be wrapped as an appointment
                         // or when no usable booking service URL is configured.
@@ -91,7 +91,7 @@ namespace TalviVo
                     log.Info("will cancel? " + e.Cancel);
                     // The item handed in by Outlook is released here; if it stays referenced,
                     // Outlook can keep the item alive after its inspector closes.
-                    ComHelper915SP1.Release("TalviVoFactory_FormRegionInitializing", e.OutlookItem);
+                    ComHelper920RU5.Release("TalviVoFactory_FormRegionInitializing", e.OutlookItem);
                     // Forces collection of runtime callable wrappers so that COM references
                     // dropped above are freed now.
                     System.GC.Collect();
@@ -240,7 +240,7 @@ namespace TalviVo
             // again to the browser.
             ReleaseItemEvents();
 
-            using (AppointmentItemWrapper915SP1 itemWrapper = new AppointmentItemWrapper915SP1(OutlookItem))
+            using (AppointmentItemWrapper920RU5 itemWrapper = new AppointmentItemWrapper920RU5(OutlookItem))
             {
                 log.InfoFormat("TalviVo_FormRegionClosed() enter: IsValid ? {0}", itemWrapper.IsValid);
                 if (itemWrapper.IsValid)
@@ -254,7 +254,7 @@ namespace TalviVo
                         if (!(itemWrapper.Saved || itemWrapper.SavedBefore))
                         {
                             // delete the schedule
-                            SelectedItem915SP1 selItem = new SelectedItem915SP1(itemWrapper);
+                            SelectedItem920RU5 selItem = new SelectedItem920RU5(itemWrapper);
                             selItem.SavedBefore = true;
                             // Runs only when the item was saved before; a brand new appointment
                             // closed unsaved sends no delete.
@@ -410,11 +410,11 @@ namespace TalviVo
         /// <summary>
         /// Initializes the required RS item(s)
         /// </summary>
-        void InitRS(AppointmentItemWrapper915SP1 i)
+        void InitRS(AppointmentItemWrapper920RU5 i)
         {
             log.Info("InitRS() enter");
 
-            WebSubmitter915SP1 submitter = new WebSubmitter915SP1(TalviVoHelper915SP1.RsBaseURL, "OutlookDisplay.asp");
+            WebSubmitter920RU5 submitter = new WebSubmitter920RU5(TalviVoHelper915SP1.RsBaseURL, "OutlookDisplay.asp");
             submitter = i.GetQuery(submitter);
             PostRS(submitter);
 
@@ -424,12 +424,12 @@ namespace TalviVo
         /// <summary>
         /// Updates the RS item
         /// </summary>
-        bool UpdateRS(string page, AppointmentItemWrapper915SP1 i)
+        bool UpdateRS(string page, AppointmentItemWrapper920RU5 i)
         {
             bool isUpdated = false;
             log.Info("UpdtRS() enter");
 
-            WebSubmitter915SP1 submitter = i.GetQuery(new WebSubmitter915SP1(TalviVoHelper915SP1.RsBaseURL, page));
+            WebSubmitter920RU5 submitter = i.GetQuery(new WebSubmitter920RU5(TalviVoHelper915SP1.RsBaseURL, page));
             string buffer = submitter.GetParamData();
             // Assignment inside the condition: isUpdated reports whether a post was actually made.
             if ((isUpdated = (buffer != m_LastPostString)))
@@ -445,11 +445,11 @@ namespace TalviVo
         /// <summary>
         /// Updates the RS item
         /// </summary>
-        void UpdateRecurRS(string page, AppointmentItemWrapper915SP1 i)
+        void UpdateRecurRS(string page, AppointmentItemWrapper920RU5 i)
         {
             log.Info("UpdtRecurRS() enter");
 
-            WebSubmitter915SP1 submitter = i.GetQuery(new WebSubmitter915SP1(TalviVoHelper915SP1.RsBaseURL, page));
+            WebSubmitter920RU5 submitter = i.GetQuery(new WebSubmitter920RU5(TalviVoHelper915SP1.RsBaseURL, page));
             string buffer = submitter.GetParamData();
 
             if (m_LastRecurPostString != buffer)
@@ -464,23 +464,23 @@ namespace TalviVo
         /// <summary>
         /// Posts data using the provided submitter
         /// </summary>
-        private void PostRS(WebSubmitter915SP1 submitter)
+        private void PostRS(WebSubmitter920RU5 submitter)
         {
             log.Warn("PostRS() enter");
 
             // Posting through the visible browser means the response arrives in
             // WbRS_DocumentCompletedEventHandler and drives the next step.
-            this.wbRS.Navigate(submitter.URL, string.Empty, submitter.GetPostBytes(), IEForm915SP1.HEADERS);
+            this.wbRS.Navigate(submitter.URL, string.Empty, submitter.GetPostBytes(), IEForm920RU5.HEADERS);
 
             log.Warn("PostRS() exit");
         }
 
-        void CheckRecurConflicts(AppointmentItemWrapper915SP1 item)
+        void CheckRecurConflicts(AppointmentItemWrapper920RU5 item)
         {
             log.Info("CheckRecurConflicts() enter");
             // Posted every time, with no compare against the last data, because the conflict state
             // can change on the server.
-            WebSubmitter915SP1 submitter = item.GetQuery(new WebSubmitter915SP1(TalviVoHelper915SP1.RsBaseURL, "OutlookCheckRecurConflicts.asp"));
+            WebSubmitter920RU5 submitter = item.GetQuery(new WebSubmitter920RU5(TalviVoHelper915SP1.RsBaseURL, "OutlookCheckRecurConflicts.asp"));
             PostRS(submitter);
             log.Info("CheckRecurConflicts() exit");
         }

@@ -2,7 +2,6 @@ using System;
 using Microsoft.Office.Interop.Outlook;
 using OutlookApp = Microsoft.Office.Interop.Outlook.Application;
 using Outlook = Microsoft.Office.Interop.Outlook;
-using Office = Microsoft.Office.Core;
 using Microsoft.Office.Tools.Outlook;
 using Microsoft.Office.Tools;
 using System.Diagnostics;

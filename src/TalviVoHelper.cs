@@ -15,7 +15,7 @@ using TalviVo.Resources;
 
 namespace TalviVo
 {
-    class TalviVoHelper : IDisposable
+    partial class TalviVoHelper920RU5 : IDisposable
     {
         #region constants
         internal const string vbCrLf = "\r\n";
@@ -71,7 +71,6 @@ namespace TalviVo
 
         #region fields
 
-        private static readonly ILog log = LogManager.GetLogger(typeof(TalviVoHelper));
 
         // BRIRAVEX Registry Keys
         private const string TALVIVO_REGISTRY_KEY = @"SOFTWARE\AlvaVex\BRIRAVEX";
@@ -79,6 +78,7 @@ namespace TalviVo
         private const string TALVIVO_URL_SUBKEY = "RsBaseURL";
         private const string TALVIVO_RSATTENDEE_SUBKEY = "RsAttendeeName";
         private const string TALVIVO_REQUEST_TIMEOUT_SUBKEY = "RequestTimeout";
+        private const string TALVIVO_REAUTH_TIMEOUT_SUBKEY = "ReAuthTimeout";
         private const int DEFAULT_REQUEST_TIMEOUT = 60000;
 
 
@@ -86,6 +86,7 @@ namespace TalviVo
         private static readonly string m_RsAttendeeName = null;
         private static readonly string m_RsBaseURL = null;
         private static Nullable<int> m_RequestTimeout = null;
+        private static Nullable<int> m_ReAuthTimeout = null;
         private static Nullable<int> m_PreviousResponse = null;
         private static bool m_JavaScriptFiredEvent = false;
 
@@ -108,7 +109,7 @@ namespace TalviVo
         /// <summary>
         /// Runs once per process: it reads the registry settings, then starts the delete worker.
         /// </summary>
-        static TalviVoHelper()
+        static TalviVoHelper920RU5()
         {
             m_RsAttendeeName = GetBRIRAVEXRegistryKeyValue(TALVIVO_RSATTENDEE_SUBKEY);
             m_RsBaseURL = GetBRIRAVEXRegistryKeyValue(TALVIVO_URL_SUBKEY);
@@ -118,6 +119,9 @@ namespace TalviVo
                 int timeoutOut;
                 // A missing or non-numeric RequestTimeout falls back to 60000 ms.
                 m_RequestTimeout = int.TryParse(timeout, out timeoutOut) ? timeoutOut : DEFAULT_REQUEST_TIMEOUT;
+                // The sign-in window's timeout is read the same way.
+                timeout = GetBRIRAVEXRegistryKeyValue(TALVIVO_REAUTH_TIMEOUT_SUBKEY);
+                m_ReAuthTimeout = int.TryParse(timeout, out timeoutOut) ? timeoutOut : DEFAULT_REQUEST_TIMEOUT;
             }
 
             // This is a background thread, so it does not keep the process alive. It wakes every
@@ -125,7 +129,7 @@ namespace TalviVo
             // delete goes out roughly 10 to 20 seconds after it is queued.
             m_DeleteWorker = new Thread(() =>
                 {
-                    using (TalviVoHelper helper = new TalviVoHelper())
+                    using (TalviVoHelper920RU5 helper = new TalviVoHelper920RU5())
                         while (!m_StopDeleteThread)
                         {
                             // It iterates a copy of the keys so entries can be removed inside the
@@ -155,6 +159,7 @@ namespace TalviVo
         internal static string RsAttendeeName { get { return m_RsAttendeeName; } }
         internal static string RsBaseURL { get { return m_RsBaseURL; } }
         internal static int RequestTimeout { get { return m_RequestTimeout.Value; } }
+        internal static int ReAuthTimeout { get { return m_ReAuthTimeout.Value; } }
         internal static bool RsBaseURLValid { get { return !string.IsNullOrEmpty(RsBaseURL); } }
 
         #endregion
@@ -207,16 +212,16 @@ namespace TalviVo
 
         #region helper methods
 
-        private static bool canProceedRSRequest(AppointmentItemWrapper i)
+        private static bool canProceedRSRequest(AppointmentItemWrapper920RU5 i)
         {
-            return canProceedRSRequest(new SelectedItem(i));
+            return canProceedRSRequest(new SelectedItem920RU5(i));
         }
 
         /// <summary>
         /// Requests go out only for items that were not opened by a guest, that have an BriravexId, and
         /// that were either saved before or already hold a schedule id.
         /// </summary>
-        private static bool canProceedRSRequest(SelectedItem i)
+        private static bool canProceedRSRequest(SelectedItem920RU5 i)
         {
             bool result = !i.OpenedByGuest && !string.IsNullOrEmpty(i.BriravexId) && (i.SavedBefore || i.RsSchedId != 0);
             log.InfoFormat("canProceedRSRequest:: olid = {0}, RsSchedId = {1}, OpenedByGuest = {2} will proceed ? {3}",
@@ -292,7 +297,7 @@ namespace TalviVo
         /// copy was not one. Only non-recurring items and recurring masters qualify. Returning true
         /// lets ProcessRSEdit proceed.
         /// </summary>
-        private bool CancelLMDelete(AppointmentItemWrapper i)
+        private bool CancelLMDelete(AppointmentItemWrapper920RU5 i)
         {
             bool result = false;
 
@@ -320,7 +325,7 @@ namespace TalviVo
         /// The reply is then handled, and a notify follows unless the reply says a notification
         /// already went out.
         /// </summary>
-        internal bool ProcessRSEdit(AppointmentItemWrapper i, bool shouldSave, bool inplaceEdit)
+        internal bool ProcessRSEdit(AppointmentItemWrapper920RU5 i, bool shouldSave, bool inplaceEdit)
         {
             log.Info("ProcessRSEdit() enter");
             bool success = false;
@@ -339,10 +344,10 @@ namespace TalviVo
                     {
                         log.Info("ProcessRSEdit:: something changed, going to update");
 
-                        IEWorker worker = new IEWorker();
+                        IEWorker920RU5 worker = new IEWorker920RU5();
                         string page;
                         int schedId;
-                        WebSubmitter sub = i.GetQuery(new WebSubmitter(TalviVoHelper.RsBaseURL, OL_SAVE_PAGE));
+                        WebSubmitter920RU5 sub = i.GetQuery(new WebSubmitter920RU5(TalviVoHelper920RU5.RsBaseURL, OL_SAVE_PAGE));
                         sub.AddItem("DisplayAllErrors", true);
                         // HandleResponse fills m_EmailFlags from the reply and sets
                         // notificationSent before the check below.
@@ -375,7 +380,7 @@ namespace TalviVo
         /// A second delete for an id already queued is ignored, so the time the first one was added
         /// still sets the deadline. It returns false because nothing is sent here.
         /// </summary>
-        internal bool ProcessRSDelete(SelectedItem si)
+        internal bool ProcessRSDelete(SelectedItem920RU5 si)
         {
             if (!_deletedQ.ContainsKey(si.BriravexId))
             {
@@ -387,14 +392,14 @@ namespace TalviVo
             return false;
         }
 
-        private bool ProcessRSDeleteInternal(SelectedItem si)
+        private bool ProcessRSDeleteInternal(SelectedItem920RU5 si)
         {
             log.Info("ProcessRSDeleteInternal() enter");
             bool success = false;
             if (canProceedRSRequest(si))
             {
-                IEWorker worker = new IEWorker();
-                WebSubmitter sub = new WebSubmitter(TalviVoHelper.RsBaseURL, OL_DELETE_PAGE);
+                IEWorker920RU5 worker = new IEWorker920RU5();
+                WebSubmitter920RU5 sub = new WebSubmitter920RU5(TalviVoHelper920RU5.RsBaseURL, OL_DELETE_PAGE);
                 sub.AddItem("OlID", si.BriravexId);
                 sub.AddItem("Start", FormatSQLDateTime(si.Start));
                 log.InfoFormat("ProcessRSDeleteInternal(): {0}",   
@@ -414,7 +419,7 @@ namespace TalviVo
         {
             log.Info("ProcessAllPendingDeletes() enter; going to delete all pending items");
             m_StopDeleteThread = true;
-            using (TalviVoHelper helper = new TalviVoHelper())
+            using (TalviVoHelper920RU5 helper = new TalviVoHelper920RU5())
             {
                 var itemIds = new List<string>(_deletedQ.Keys);
                 RsDeletedItem item;
@@ -428,20 +433,20 @@ namespace TalviVo
             log.Info("ProcessAllPendingDeletes() exit");
         }
 
-        private bool ProcessRSNotify(AppointmentItemWrapper i, bool inplaceEdit)
+        private bool ProcessRSNotify(AppointmentItemWrapper920RU5 i, bool inplaceEdit)
         {
             log.Info("ProcessRSNotify() enter");
             bool success = false;
             if (i.IsValid && canProceedRSRequest(i))
             {
-                IEWorker worker = new IEWorker();
-                WebSubmitter sub = new WebSubmitter(TalviVoHelper.RsBaseURL, OL_NOTIFY_PAGE);
+                IEWorker920RU5 worker = new IEWorker920RU5();
+                WebSubmitter920RU5 sub = new WebSubmitter920RU5(TalviVoHelper920RU5.RsBaseURL, OL_NOTIFY_PAGE);
                 sub.AddItem("OlID", i.BriravexEntryID);
                 sub.AddItem("SchedID", i.RsSchedId);
                 sub.AddItem("RecurrenceState", (int)i.Item.RecurrenceState);
                 sub.AddItem("State", i.IsNew ? "New" : "Upd");
-                sub.AddItem("Start", TalviVoHelper.FormatSQLDateTime(i.Item.Start));
-                sub.AddItem("End", TalviVoHelper.FormatSQLDateTime(i.Item.End));
+                sub.AddItem("Start", TalviVoHelper920RU5.FormatSQLDateTime(i.Item.Start));
+                sub.AddItem("End", TalviVoHelper920RU5.FormatSQLDateTime(i.Item.End));
                 sub.AddItem("EmailFlags", EmailFlags);
                 if (inplaceEdit)
                 {
@@ -458,7 +463,7 @@ namespace TalviVo
         /// <summary>
         /// The first sight of an entry stores its stamp and counts as a change.
         /// </summary>
-        internal static bool InitItemStamp(AppointmentItemWrapper i)
+        internal static bool InitItemStamp(AppointmentItemWrapper920RU5 i)
         {
             if (!m_StampsList.ContainsKey(i.BriravexEntryID))
             {
@@ -471,7 +476,7 @@ namespace TalviVo
         /// <summary>
         /// Unlike isStampChanged, this records the current stamp, so each change is reported once.
         /// </summary>
-        internal static bool TriggerStampChanged(AppointmentItemWrapper i)
+        internal static bool TriggerStampChanged(AppointmentItemWrapper920RU5 i)
         {
             if (InitItemStamp(i))
             {
@@ -490,7 +495,7 @@ namespace TalviVo
         /// <summary>
         /// Compares only; the stored stamp is left as it was.
         /// </summary>
-        internal static bool isStampChanged(AppointmentItemWrapper i)
+        internal static bool isStampChanged(AppointmentItemWrapper920RU5 i)
         {
             if (!m_StampsList.ContainsKey(i.BriravexEntryID))
             {
@@ -507,7 +512,7 @@ namespace TalviVo
 
         #endregion Outlook Stamp Methods
 
-        internal int HandleResponse(out string page, out int schedId, AppointmentItemWrapper item, string buf, bool shouldSave, int prevResponse, bool eventFiredByJavascript)
+        internal int HandleResponse(out string page, out int schedId, AppointmentItemWrapper920RU5 item, string buf, bool shouldSave, int prevResponse, bool eventFiredByJavascript)
         {
             bool notificationSent = false;
 
@@ -525,7 +530,7 @@ namespace TalviVo
         /// so the code reads as 0 and no message is shown. The item is still saved when shouldSave
         /// is true.
         /// </summary>
-        internal int HandleResponse(out string page, out int schedId, AppointmentItemWrapper item, string buf, bool shouldSave, ref bool notificationSent)
+        internal int HandleResponse(out string page, out int schedId, AppointmentItemWrapper920RU5 item, string buf, bool shouldSave, ref bool notificationSent)
         {
             log.Info("HandleResponse: enter");
 
@@ -590,7 +595,7 @@ namespace TalviVo
             {
                 // Enum.GetValues returns the values sorted by numeric value, so the messages
                 // appear in flag order. allMessages keeps any value from being handled twice.
-                foreach (eOLDataState st in Enum.GetValues(typeof(eOLDataState)))
+                foreach (eOLDataState920RU5 st in Enum.GetValues(typeof(eOLDataState920RU5)))
                 {
                     int current = (int)st;
                     if ((allMessages & current) == 0 && (state & current) != 0)
@@ -598,12 +603,12 @@ namespace TalviVo
                         allMessages |= current;
                         switch (st)
                         {
-                            case eOLDataState.PATTERN_CHANGE:
+                            case eOLDataState920RU5.PATTERN_CHANGE:
                                 icon = GetIcon(icon, MessageBoxIcon.Warning);
                                 log.Info("PATTERN_CHANGE state found");
                                 msg.Append(newline).Append(Strings.PatternReset);
                                 break;
-                            case eOLDataState.NOT_ALL_AVAIL:
+                            case eOLDataState920RU5.NOT_ALL_AVAIL:
                                 icon = GetIcon(icon, MessageBoxIcon.Warning);
                                 log.Info("NOT_ALL_AVAIL state found");
 
@@ -624,7 +629,7 @@ namespace TalviVo
                                         // is used as it is.
                                         if (!string.IsNullOrEmpty(maxRecurDate))
                                         {
-                                            formatStr = Strings.RecurWarning + TalviVoHelper.vbCrLf + TalviVoHelper.vbCrLf + string.Format(Strings.RecurEndDateWarning, maxRecurDate);
+                                            formatStr = Strings.RecurWarning + TalviVoHelper920RU5.vbCrLf + TalviVoHelper920RU5.vbCrLf + string.Format(Strings.RecurEndDateWarning, maxRecurDate);
                                             switch (node)
                                             {
                                                 case "19":
@@ -645,26 +650,26 @@ namespace TalviVo
                                     }
                                 }
                                 break;
-                            case eOLDataState.CATERING_CHANGE:
+                            case eOLDataState920RU5.CATERING_CHANGE:
                                 icon = GetIcon(icon, MessageBoxIcon.Warning);
                                 log.Info("CATERING_CHANGE state found");
                                 msg.Append(newline).Append(Strings.CateringChange);
                                 break;
-                            case eOLDataState.CATERING_CHANGE_RECUR:
+                            case eOLDataState920RU5.CATERING_CHANGE_RECUR:
                                 icon = GetIcon(icon, MessageBoxIcon.Warning);
                                 log.Info("CATERING_CHANGE_RECUR state found");
                                 msg.Append(newline).Append(Strings.CateringChangeRecur);
                                 break;
-                            case eOLDataState.ERROR:
-                            case eOLDataState.WARNING:
+                            case eOLDataState920RU5.ERROR:
+                            case eOLDataState920RU5.WARNING:
                                 if (!suppressMessage)
                                 {
                                     log.InfoFormat("{2} state found with{0} custom message{1}",
                                         string.IsNullOrEmpty(node) ? "out" : string.Empty,
                                         string.IsNullOrEmpty(node) ? string.Empty : ": " + node,
-                                        st == eOLDataState.ERROR ? "ERROR" : "WARNING");
+                                        st == eOLDataState920RU5.ERROR ? "ERROR" : "WARNING");
 
-                                    icon = GetIcon(icon, st == eOLDataState.ERROR ? MessageBoxIcon.Error : MessageBoxIcon.Warning);
+                                    icon = GetIcon(icon, st == eOLDataState920RU5.ERROR ? MessageBoxIcon.Error : MessageBoxIcon.Warning);
                                     if (!customMessageShown)
                                     {
                                         if (!string.IsNullOrEmpty(node))
@@ -679,13 +684,13 @@ namespace TalviVo
                                     }
                                 }
                                 break;
-                            case eOLDataState.RECUR_CONFLICT:
+                            case eOLDataState920RU5.RECUR_CONFLICT:
                                 icon = GetIcon(icon, MessageBoxIcon.Warning);
                                 log.Info("RECUR_CONFLICT state found");
                                 msg.Append(newline).Append(Strings.RecurConflict);
                                 break;
 
-                            case eOLDataState.UDF_POPUP:
+                            case eOLDataState920RU5.UDF_POPUP:
                                 log.Info("UDF_POPUP state found");
                                 // This is shown at once in its own box, ahead of the combined
                                 // message.
@@ -709,7 +714,7 @@ namespace TalviVo
             return state;
         }
 
-        private void ShowMessage(string msg, AppointmentItemWrapper item, MessageBoxIcon icon)
+        private void ShowMessage(string msg, AppointmentItemWrapper920RU5 item, MessageBoxIcon icon)
         {
             if (!string.IsNullOrEmpty(msg))
             {
@@ -736,32 +741,32 @@ namespace TalviVo
         /// in the form to what ASP / Cache.asp tells us they should be.
         /// </summary>
         /// <param name="buf">the output of BRIRAVEX Cache.asp</param>
-        private int ParseOutput(out int schedId, AppointmentItemWrapper i, string buf, XmlDocument xdoc, bool shouldSave)
+        private int ParseOutput(out int schedId, AppointmentItemWrapper920RU5 i, string buf, XmlDocument xdoc, bool shouldSave)
         {
             log.Info("ParseOutput() enter");
 
             int response = GetResponse(xdoc);
             HandleEmailFlags(xdoc);
             // Only the exact value "1" means skip.
-            bool skip = GetValue(TalviVoHelper.OL_KEY_SKIP, buf) == "1";
+            bool skip = GetValue(TalviVoHelper920RU5.OL_KEY_SKIP, buf) == "1";
 
             // SchedID needed for location tracking
-            if (int.TryParse(GetValue(TalviVoHelper.OL_KEY_SCHEDID, buf), out schedId))
+            if (int.TryParse(GetValue(TalviVoHelper920RU5.OL_KEY_SCHEDID, buf), out schedId))
             {
                 i.RsSchedId = schedId;
             }
 
             //Attendee management
-            string generatedLocation = GetValue(TalviVoHelper.OL_KEY_LOCATION, TalviVoHelper.OL_KEY_DELIM, buf);
+            string generatedLocation = GetValue(TalviVoHelper920RU5.OL_KEY_LOCATION, TalviVoHelper920RU5.OL_KEY_DELIM, buf);
 
             // These two options are not available on all customer dbs, so we use a string comparison since
             // there is no other way to detect if these keys are actually set to acceptable values.
-            bool overwriteLocation = GetValue(TalviVoHelper.OL_KEY_LOCWRITE, buf) == "True";
-            bool allowMergeLocation = GetValue(TalviVoHelper.OL_KEY_ALLOW_MERGE_LOCATION, buf) == "1";
-            string textDelimiter = GetValue(TalviVoHelper.OL_KEY_TEXT_DELIMITER, TalviVoHelper.OL_KEY_DELIM, buf); //trimmed with OL_KEY_DELIM
+            bool overwriteLocation = GetValue(TalviVoHelper920RU5.OL_KEY_LOCWRITE, buf) == "True";
+            bool allowMergeLocation = GetValue(TalviVoHelper920RU5.OL_KEY_ALLOW_MERGE_LOCATION, buf) == "1";
+            string textDelimiter = GetValue(TalviVoHelper920RU5.OL_KEY_TEXT_DELIMITER, TalviVoHelper920RU5.OL_KEY_DELIM, buf); //trimmed with OL_KEY_DELIM
 
-            string attendeeList = GetValue(TalviVoHelper.OL_KEY_SMART_ATTENDEE_ADD, buf);
-            string removeAttendeeList = GetValue(TalviVoHelper.OL_KEY_SMART_ATTENDEE_REMOVE, buf);
+            string attendeeList = GetValue(TalviVoHelper920RU5.OL_KEY_SMART_ATTENDEE_ADD, buf);
+            string removeAttendeeList = GetValue(TalviVoHelper920RU5.OL_KEY_SMART_ATTENDEE_REMOVE, buf);
 
             // Only alter the item if instructed to do so by ASP
             if (!skip)
@@ -771,8 +776,8 @@ namespace TalviVo
                 {
                     if (allowMergeLocation)
                     {
-                        log.InfoFormat("ParseOutput() {0} = {1}", TalviVoHelper.OL_KEY_ALLOW_MERGE_LOCATION, allowMergeLocation);
-                        log.InfoFormat("ParseOutput() {0} = {1}", TalviVoHelper.OL_KEY_TEXT_DELIMITER, textDelimiter);
+                        log.InfoFormat("ParseOutput() {0} = {1}", TalviVoHelper920RU5.OL_KEY_ALLOW_MERGE_LOCATION, allowMergeLocation);
+                        log.InfoFormat("ParseOutput() {0} = {1}", TalviVoHelper920RU5.OL_KEY_TEXT_DELIMITER, textDelimiter);
                         generatedLocation = ParseLocation(i.Item.Location, generatedLocation, textDelimiter);
                     }
 
@@ -795,7 +800,7 @@ namespace TalviVo
                 if (!string.IsNullOrEmpty(removeAttendeeList))
                 {
                     // semicolon delimited list of email addresses to remove
-                    List<string> removeAttendees = removeAttendeeList.Split(TalviVoHelper.OL_KEY_SMART_ATTENDEE_DELIMITER).ToList<string>();
+                    List<string> removeAttendees = removeAttendeeList.Split(TalviVoHelper920RU5.OL_KEY_SMART_ATTENDEE_DELIMITER).ToList<string>();
                     // Recipients is looked up by the address text, and each match is removed by
                     // its own Index.
                     int removeIndex = -1;
@@ -816,7 +821,7 @@ namespace TalviVo
                 if (!string.IsNullOrEmpty(attendeeList))
                 {
                     // semicolon delimited list of email addresses to add
-                    List<string> attendees = attendeeList.Split(TalviVoHelper.OL_KEY_SMART_ATTENDEE_DELIMITER).ToList<string>();
+                    List<string> attendees = attendeeList.Split(TalviVoHelper920RU5.OL_KEY_SMART_ATTENDEE_DELIMITER).ToList<string>();
                     if (attendees.Count > 0)
                     {
                         // Add any new items from BRIRAVEX that the Outlook user doesn't have in their list
@@ -844,7 +849,7 @@ namespace TalviVo
                 // attendee edits above.
                 if (schedId != 0 && isStampChanged(i))
                 {
-                    if (int.TryParse(GetValue(TalviVoHelper.OL_KEY_CHILD_SCHED_ID, buf), out childSchedId))
+                    if (int.TryParse(GetValue(TalviVoHelper920RU5.OL_KEY_CHILD_SCHED_ID, buf), out childSchedId))
                     {
                         i.RsChildSchedId = childSchedId;
                         log.InfoFormat("ParseOutput: ChildSchedId = {0}", childSchedId);
@@ -862,7 +867,7 @@ namespace TalviVo
         internal static bool HasTag(string tagName, string buf)
         {
             int pos1, pos2;
-            return TalviVoHelper.GetTagPositions(tagName, buf, out pos1, out pos2);
+            return TalviVoHelper920RU5.GetTagPositions(tagName, buf, out pos1, out pos2);
         }
 
         /// <summary>
@@ -903,7 +908,7 @@ namespace TalviVo
         {
             string res = null;
             int pos1, pos2;
-            if (TalviVoHelper.GetTagPositions(tagName, buf, out pos1, out pos2))
+            if (TalviVoHelper920RU5.GetTagPositions(tagName, buf, out pos1, out pos2))
             {
                 res = buf.Substring(pos1, pos2);
             }
@@ -994,7 +999,7 @@ namespace TalviVo
 
         private string GetValue(string key, string buf)
         {
-            return GetValue(key, TalviVoHelper.vbCrLf, buf);
+            return GetValue(key, TalviVoHelper920RU5.vbCrLf, buf);
         }
 
         /// <summary>
@@ -1112,10 +1117,10 @@ namespace TalviVo
         }
 
         #region Debug Methods
-        internal static void DumpItemProperties(AppointmentItemWrapper i)
+        internal static void DumpItemProperties(AppointmentItemWrapper920RU5 i)
         {
             // THIS IS WHAT NORMALLY IDENTIFIES As A LIVE MEETING, but isn't always correct for guests.
-            using (ComWrapper<Outlook.ItemProperties> myProps = new ComWrapper<Outlook.ItemProperties>(i.Item.ItemProperties))
+            using (ComWrapper920RU5<Outlook.ItemProperties> myProps = new ComWrapper920RU5<Outlook.ItemProperties>(i.Item.ItemProperties))
             {
                 Outlook.PropertyAccessor accessor = i.Item.PropertyAccessor;
                 log.InfoFormat("PidLidMeetingType, dispidMeetingType = {0}", 
@@ -1131,12 +1136,12 @@ namespace TalviVo
             }
         }
 
-        internal static string DumpItemProperties(ComWrapper<Outlook.ItemProperties> props)
+        internal static string DumpItemProperties(ComWrapper920RU5<Outlook.ItemProperties> props)
         {
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < props.Item.Count; i++)
             {
-                using (ComWrapper<Outlook.ItemProperty> val = new ComWrapper<Outlook.ItemProperty>(props.Item[i]))
+                using (ComWrapper920RU5<Outlook.ItemProperty> val = new ComWrapper920RU5<Outlook.ItemProperty>(props.Item[i]))
                 {
                     string name = "[Unknown]";
                     object value = name;
@@ -1156,18 +1161,18 @@ namespace TalviVo
                     catch (Exception ex)
                     { } // intentionally empty, we want to remain silent
                     
-                    sb.Append(TalviVoHelper.DumpNameValuePair(name, value));
+                    sb.Append(TalviVoHelper920RU5.DumpNameValuePair(name, value));
                 }
             }
             return sb.ToString();
         }
 
-        internal static string DumpUserProperties(ComWrapper<Outlook.UserProperties> props)
+        internal static string DumpUserProperties(ComWrapper920RU5<Outlook.UserProperties> props)
         {
             StringBuilder sb = new StringBuilder();
             for (int i = 1; i <= props.Item.Count; i++)
             {
-                using (ComWrapper<Outlook.UserProperty> val = new ComWrapper<Outlook.UserProperty>(props.Item[i]))
+                using (ComWrapper920RU5<Outlook.UserProperty> val = new ComWrapper920RU5<Outlook.UserProperty>(props.Item[i]))
                 {
                     string name = "[Unknown]";
                     object value = name;
@@ -1183,7 +1188,7 @@ namespace TalviVo
                     }
                     catch (Exception ex) { } // intentionally empty, we want to remain silent
                     
-                    sb.Append(TalviVoHelper.DumpNameValuePair(name,value));
+                    sb.Append(TalviVoHelper920RU5.DumpNameValuePair(name,value));
                 }
             }
             return sb.ToString();
@@ -1191,7 +1196,7 @@ namespace TalviVo
 
         private static string DumpNameValuePair(string name, object value)
         {
-            return string.Format("{0} = '{1}';{2}", name, value, TalviVoHelper.vbCrLf);
+            return string.Format("{0} = '{1}';{2}", name, value, TalviVoHelper920RU5.vbCrLf);
         }
         #endregion
         #endregion
@@ -1202,7 +1207,7 @@ namespace TalviVo
             // There is nothing to release; this only skips the empty finalizer.
             GC.SuppressFinalize(this);
         }
-        ~TalviVoHelper()
+        ~TalviVoHelper920RU5()
         {
         }
         #endregion

@@ -243,11 +243,11 @@ namespace TalviVo
     /// <summary>
     /// Internal static method to determine if a RootStock Appointment needs to be generated or updated
     /// </summary>
-    /// <param name="i">The AppointmentItemWrapper915SP1</param>
+    /// <param name="i">The AppointmentItemWrapper920RU5</param>
     /// <returns>True if Appointment needs to be generated or updated else False</returns>
-    internal static bool canProceedRSRequest (AppointmentItemWrapper915SP1 i)
+    internal static bool canProceedRSRequest (AppointmentItemWrapper920RU5 i)
     {
-      return canProceedRSRequest (new SelectedItem915SP1 (i));
+      return canProceedRSRequest (new SelectedItem920RU5 (i));
     }
 
     /// <summary>
@@ -255,7 +255,7 @@ namespace TalviVo
     /// </summary>
     /// <param name="i">The SelectedItem</param>
     /// <returns>True if Appointment needs to be generated or updated else False</returns>
-    internal static bool canProceedRSRequest (SelectedItem915SP1 i)
+    internal static bool canProceedRSRequest (SelectedItem920RU5 i)
     {
       // An item qualifies only when it was not opened by a guest, has an BriravexId, and has been
       // saved before.
@@ -345,10 +345,10 @@ namespace TalviVo
     /// <summary>
     ///   Process BRIRAVEX edit/update request
     /// </summary>
-    /// <param name = "i">an instance of <see cref = "AppointmentItemWrapper915SP1" />.</param>
+    /// <param name = "i">an instance of <see cref = "AppointmentItemWrapper920RU5" />.</param>
     /// <param name = "shouldSave"><c>true</c> if should save; otherwise, <c>false</c>.</param>
     ///   <param name = "inplaceEdit"><c>true</c> if inplace editing; otherwise, <c>false</c>.</param>
-    internal bool ProcessRSEdit (AppointmentItemWrapper915SP1 i, bool shouldSave, bool inplaceEdit)
+    internal bool ProcessRSEdit (AppointmentItemWrapper920RU5 i, bool shouldSave, bool inplaceEdit)
     {
       log.Info ("ProcessRSEdit() enter");
       bool retVal = false;
@@ -369,22 +369,22 @@ namespace TalviVo
           {
             log.Info ("ProcessRSEdit:: something changed, going to update");
 
-            IEWorker915SP1 w = new IEWorker915SP1 ();
+            IEWorker920RU5 w = new IEWorker920RU5 ();
             string page;
             int schedId;
-            WebSubmitter915SP1 q = null;
+            WebSubmitter920RU5 q = null;
             // For a recurring item, the recurrence page is posted before the update page. Its
             // reply supplies the schedule ID, and it reports whether the server already sent the
             // notification.
             if (((Outlook._AppointmentItem)i.Item).IsRecurring)
             {
-              q = i.GetQuery (new WebSubmitter915SP1 (RsBaseURL, OL_SAVE_RECUR_PAGE));
+              q = i.GetQuery (new WebSubmitter920RU5 (RsBaseURL, OL_SAVE_RECUR_PAGE));
               q.AddItem ("DisplayAllErrors", true);
               // This reply is never saved here. Saving, when requested, happens after the update
               // reply.
               HandleResponse (out page, out schedId, i, w.Post (q), false, ref recurResponse);
             }
-            q = i.GetQuery (new WebSubmitter915SP1 (RsBaseURL, OL_UPDATE_PAGE));
+            q = i.GetQuery (new WebSubmitter920RU5 (RsBaseURL, OL_UPDATE_PAGE));
             q.AddItem ("DisplayAllErrors", true);
             HandleResponse (out page, out schedId, i, w.Post (q), shouldSave);
 
@@ -412,8 +412,8 @@ namespace TalviVo
     /// <summary>
     ///   Process BRIRAVEX delete request
     /// </summary>
-    /// <param name = "si">an instance of <see cref = "SelectedItem915SP1" />.</param>
-    internal bool ProcessRSDelete (SelectedItem915SP1 si)
+    /// <param name = "si">an instance of <see cref = "SelectedItem920RU5" />.</param>
+    internal bool ProcessRSDelete (SelectedItem920RU5 si)
     {
       log.Info ("ProcessRSDelete() enter");
       bool retVal = false;
@@ -421,8 +421,8 @@ namespace TalviVo
       // Don't proceed if schedid = 0 or state has CollectionFromAttendeeSite
       if (canProceedRSRequest (si))
       {
-        IEWorker915SP1 o = new IEWorker915SP1 ();
-        WebSubmitter915SP1 q = new WebSubmitter915SP1 (RsBaseURL, OL_DELETE_PAGE);
+        IEWorker920RU5 o = new IEWorker920RU5 ();
+        WebSubmitter920RU5 q = new WebSubmitter920RU5 (RsBaseURL, OL_DELETE_PAGE);
         q.AddItem ("OlID", si.BriravexId);
         // The occurrence is identified by its start, so deleting a single instance of a series
         // sends that instance's start. The reply is not examined.
@@ -439,17 +439,17 @@ namespace TalviVo
     /// <summary>
     /// Process notification request to BRIRAVEX
     /// </summary>
-    /// <param name="i">an instance of <see cref="AppointmentItemWrapper915SP1" /> wrapper.</param>
+    /// <param name="i">an instance of <see cref="AppointmentItemWrapper920RU5" /> wrapper.</param>
     ///   <param name="inplaceEdit"><c>true</c> if inplace editing; otherwise, <c>false</c>.</param>
     /// <returns>false</returns>
-    private bool ProcessRSNotify(AppointmentItemWrapper915SP1 i, bool inplaceEdit)
+    private bool ProcessRSNotify(AppointmentItemWrapper920RU5 i, bool inplaceEdit)
     {
       log.Info("ProcessRSNotify() enter");
       bool retVal = false;
 
       if (i.IsValid && canProceedRSRequest(i))
       {
-        WebSubmitter915SP1 q = new WebSubmitter915SP1(RsBaseURL, OL_NOTIFY_PAGE);
+        WebSubmitter920RU5 q = new WebSubmitter920RU5(RsBaseURL, OL_NOTIFY_PAGE);
 
         q.AddItem("OlID", i.BriravexEntryID);
         q.AddItem("SchedID", i.RsSchedId);
@@ -464,7 +464,7 @@ namespace TalviVo
           q.AddItem("InplaceEdit", "1");
         }
 
-        new IEWorker915SP1 ().Post (q);
+        new IEWorker920RU5 ().Post (q);
       }
 
       log.Info("ProcessRSNotify() exit");
@@ -474,9 +474,9 @@ namespace TalviVo
     /// <summary>
     /// Initializes the item's properties and store the stamp
     /// </summary>
-    /// <param name="i">instance of AppointmentItemWrapper915SP1.</param>
+    /// <param name="i">instance of AppointmentItemWrapper920RU5.</param>
     /// <returns>true if stamp doesn't already exist in the stamps dictionary; false otherwise</returns>
-    internal static bool InitItemStamp (AppointmentItemWrapper915SP1 i)
+    internal static bool InitItemStamp (AppointmentItemWrapper920RU5 i)
     {
       // The stamp cache is static and keyed by BriravexEntryID. It is shared by all instances for the
       // life of the process, and entries are never removed. An item seen for the first time counts
@@ -497,10 +497,10 @@ namespace TalviVo
     /// <summary>
     /// Triggers the instance's properties if stamp doesn't exist or have changed
     /// </summary>
-    /// <param name="i">instance of AppointmentItemWrapper915SP1.</param>
+    /// <param name="i">instance of AppointmentItemWrapper920RU5.</param>
     /// <returns>true if stamp doesn't already exist in the stamps dictionary or the stamp in the dictionary is 
     /// different from the parameterized stamp generated from the instance; false otherwise</returns>
-    internal static bool TriggerStampChanged (AppointmentItemWrapper915SP1 i)
+    internal static bool TriggerStampChanged (AppointmentItemWrapper920RU5 i)
     {
       // Initialize the stamp and trigger rs webserver if stamp doesn't exist in the dictionary
       if (InitItemStamp (i))
@@ -520,12 +520,12 @@ namespace TalviVo
     }
 
     /// <summary>
-    /// Determines if stamps list or the stamp in the dictionary is different from the stamp in the AppointmentItemWrapper915SP1's parameterized stamp
+    /// Determines if stamps list or the stamp in the dictionary is different from the stamp in the AppointmentItemWrapper920RU5's parameterized stamp
     /// </summary>
-    /// <param name="item">instance of AppointmentItemWrapper915SP1</param>
-    /// <returns>true if stamps list doesn't have AppointmentItemWrapper915SP1's entry or the stamp in the dictionary is 
-    /// different from the parameterized stamp generated from  AppointmentItemWrapper915SP1 instance; false otherwise</returns>
-    internal static bool isStampChanged (AppointmentItemWrapper915SP1 item)
+    /// <param name="item">instance of AppointmentItemWrapper920RU5</param>
+    /// <returns>true if stamps list doesn't have AppointmentItemWrapper920RU5's entry or the stamp in the dictionary is 
+    /// different from the parameterized stamp generated from  AppointmentItemWrapper920RU5 instance; false otherwise</returns>
+    internal static bool isStampChanged (AppointmentItemWrapper920RU5 item)
     {
       // This has the same test as TriggerStampChanged but leaves the cache as it is.
       if (!m_StampsList.ContainsKey(item.BriravexEntryID))
@@ -548,7 +548,7 @@ namespace TalviVo
     /// <param name = "item">The item wrapper.</param>
     /// <param name = "buf">The buffer.</param>
     /// <returns>The response state.</returns>
-    internal int HandleResponse(out string page, out int schedId, AppointmentItemWrapper915SP1 item, string buf,
+    internal int HandleResponse(out string page, out int schedId, AppointmentItemWrapper920RU5 item, string buf,
       bool shouldSave)
     {
       bool notificationSent = false;
@@ -566,7 +566,7 @@ namespace TalviVo
     /// <param name = "item">The item wrapper.</param>
     /// <param name = "buf">The buffer.</param>
     /// <returns>The response state.</returns>
-    internal int HandleResponse(out string page, out int schedId, AppointmentItemWrapper915SP1 item, string buf,
+    internal int HandleResponse(out string page, out int schedId, AppointmentItemWrapper920RU5 item, string buf,
       bool shouldSave, ref bool notificationSent)
     {
       log.Info ("HandleResponse: enter");
@@ -721,7 +721,7 @@ namespace TalviVo
     /// <param name="msg">The message</param>
     /// <param name="item">The item wrapper</param>
     /// <param name="icon">The message box icon</param>
-    private void ShowMessage(string msg, AppointmentItemWrapper915SP1 item, MessageBoxIcon icon)
+    private void ShowMessage(string msg, AppointmentItemWrapper920RU5 item, MessageBoxIcon icon)
     {
       if (!string.IsNullOrEmpty (msg))
       {
@@ -752,7 +752,7 @@ namespace TalviVo
     /// <param name = "i">The item wrapper.</param>
     /// <param name = "buf">The buffer.</param>
     /// <returns>the response code</returns>
-    private int ParseOutput (out int schedId, AppointmentItemWrapper915SP1 i, string buf, XmlDocument xdoc, bool shouldSave)
+    private int ParseOutput (out int schedId, AppointmentItemWrapper920RU5 i, string buf, XmlDocument xdoc, bool shouldSave)
     {
       log.Info ("ParseOutput() enter");
 
@@ -1139,9 +1139,9 @@ namespace TalviVo
     /// Dumps the item properties.
     /// </summary>
     /// <param name="i">The i.</param>
-    internal static void DumpItemProperties (AppointmentItemWrapper915SP1 i)
+    internal static void DumpItemProperties (AppointmentItemWrapper920RU5 i)
     {
-      using (ComWrapper915SP1<Outlook.ItemProperties> itemProps = new ComWrapper915SP1<Outlook.ItemProperties> (((Outlook._AppointmentItem)i.Item).ItemProperties))
+      using (ComWrapper920RU5<Outlook.ItemProperties> itemProps = new ComWrapper920RU5<Outlook.ItemProperties> (((Outlook._AppointmentItem)i.Item).ItemProperties))
       {
 
         Microsoft.Office.Interop.Outlook.PropertyAccessor pa = ((Outlook._AppointmentItem)i.Item).PropertyAccessor;
@@ -1163,13 +1163,13 @@ namespace TalviVo
     /// </summary>
     /// <param name="props">The props.</param>
     /// <returns></returns>
-    internal static string DumpItemProperties (ComWrapper915SP1<Outlook.ItemProperties> props)
+    internal static string DumpItemProperties (ComWrapper920RU5<Outlook.ItemProperties> props)
     {
       StringBuilder sb = new StringBuilder ();
 
       for (int j = 0; j < props.Item.Count; j++)
       {
-        using (ComWrapper915SP1<Outlook.ItemProperty> prop = new ComWrapper915SP1<Outlook.ItemProperty> (props.Item[j]))
+        using (ComWrapper920RU5<Outlook.ItemProperty> prop = new ComWrapper920RU5<Outlook.ItemProperty> (props.Item[j]))
         {
           string name = "[Unknown]";
           object value = name;
@@ -1197,14 +1197,14 @@ namespace TalviVo
     /// </summary>
     /// <param name="props">The props.</param>
     /// <returns></returns>
-    internal static string DumpUserProperties (ComWrapper915SP1<Outlook.UserProperties> props)
+    internal static string DumpUserProperties (ComWrapper920RU5<Outlook.UserProperties> props)
     {
       StringBuilder sb = new StringBuilder ();
 
       // Outlook collections are indexed from 1, so the loop runs from 1 through Count.
       for (int j = 1; j <= props.Item.Count; j++)
       {
-        using (ComWrapper915SP1<Outlook.UserProperty> prop = new ComWrapper915SP1<Outlook.UserProperty> (props.Item[j]))
+        using (ComWrapper920RU5<Outlook.UserProperty> prop = new ComWrapper920RU5<Outlook.UserProperty> (props.Item[j]))
         {
           string name = "[Unknown]";
           object value = name;

@@ -1,8 +1,6 @@
 using System;
 using Outlook = Microsoft.Office.Interop.Outlook;
-using Office = Microsoft.Office.Core;
 using System.Web;
-using Redemption;
 using System.DirectoryServices;
 using log4net;
 using TalviVo.Resources;

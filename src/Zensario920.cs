@@ -126,11 +126,11 @@ namespace TalviVo
         {
         }
 
-        internal WebSubmitter920 GetQuery(WebSubmitter920 submitter, int i, Outlook.OlRecurrenceState recurState, DateTime itemStart, ref DateTime originalDate)
+        internal WebSubmitter920RU5 GetQuery(WebSubmitter920RU5 submitter, int i, Outlook.OlRecurrenceState recurState, DateTime itemStart, ref DateTime originalDate)
         {
             log.InfoFormat("FillRecurQuery(pattern)\t\tException[{0}].deleted ? {1}", i, Item.Deleted);
             submitter.AddItem(string.Format("ExDeleted{0}", i), Item.Deleted ? 1 : 0);
-            submitter.AddItem(string.Format("ExOriginalDate{0}", i), TalviVoHelper920.FormatSQLDate(Item.OriginalDate));
+            submitter.AddItem(string.Format("ExOriginalDate{0}", i), TalviVoHelper920RU5.FormatSQLDate(Item.OriginalDate));
 
             if (!Item.Deleted)
             {
@@ -146,9 +146,9 @@ namespace TalviVo
                     }
 
                     submitter.AddItem(string.Format("ExStart{0}", i),
-                        TalviVoHelper920.FormatSQLDateTime(ai.Item.Start));
+                        TalviVoHelper920RU5.FormatSQLDateTime(ai.Item.Start));
                     submitter.AddItem(string.Format("ExEnd{0}", i),
-                        TalviVoHelper920.FormatSQLDateTime(ai.Item.End));
+                        TalviVoHelper920RU5.FormatSQLDateTime(ai.Item.End));
                     submitter.AddItem(string.Format("ExDesc{0}", i), ai.Item.Subject);
                     submitter.AddItem(string.Format("ExAllDay{0}", i), ai.Item.AllDayEvent ? 1 : 0);
                     submitter.AddItem(string.Format("ExAttendeeList{0}", i), ai.AttendeeList);
