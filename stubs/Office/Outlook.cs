@@ -27,7 +27,8 @@ namespace Microsoft.Office.Interop.Outlook
     /// </summary>
     public class ComObject : Stubs.ComObjectBase
     {
-        static ComObject()
+        /// <summary>Mono asks for it by the exact class: each class calls it from its static constructor.</summary>
+        protected static void Register()
         {
             ExtensibleClassFactory.RegisterObjectCreationCallback(p => Marshal.GetIUnknownForObject(new object()));
         }
@@ -47,6 +48,8 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class AppointmentItem : ComObject, _AppointmentItem
     {
+        static AppointmentItem() { Register(); }
+
         string m_Subject, m_Location;
         DateTime m_Start, m_End;
         bool m_AllDayEvent;
@@ -124,11 +127,15 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class TimeZone : ComObject
     {
+        static TimeZone() { Register(); }
+
         public string ID { get { return TimeZoneInfo.Local.Id; } }
     }
 
     public class RecurrencePattern : ComObject
     {
+        static RecurrencePattern() { Register(); }
+
         readonly AppointmentItem m_Master;
 
         internal RecurrencePattern(AppointmentItem master)
@@ -176,6 +183,8 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class Exceptions : ComObject
     {
+        static Exceptions() { Register(); }
+
         readonly List<Exception> m_List = new List<Exception>();
         public int Count { get { return m_List.Count; } }
         public Exception this[object index] { get { return m_List[Convert.ToInt32(index) - 1]; } }
@@ -185,6 +194,8 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class Exception : ComObject
     {
+        static Exception() { Register(); }
+
         public bool Deleted { get; set; }
         public DateTime OriginalDate { get; set; }
         /// <summary>The changed occurrence; throws for a deleted one, as Outlook does.</summary>
@@ -202,6 +213,8 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class Recipients : ComObject
     {
+        static Recipients() { Register(); }
+
         readonly AppointmentItem m_Item;
         readonly List<Recipient> m_List = new List<Recipient>();
 
@@ -248,6 +261,8 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class Recipient : ComObject
     {
+        static Recipient() { Register(); }
+
         readonly Recipients m_Owner;
         internal Recipient(Recipients owner, string name, string address) { m_Owner = owner; Name = name; Address = address; }
         public string Name { get; private set; }
@@ -257,6 +272,8 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class UserProperties : ComObject
     {
+        static UserProperties() { Register(); }
+
         readonly AppointmentItem m_Item;
         readonly List<UserProperty> m_List = new List<UserProperty>();
 
@@ -284,6 +301,8 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class UserProperty : ComObject
     {
+        static UserProperty() { Register(); }
+
         readonly AppointmentItem m_Item;
         object m_Value;
         internal UserProperty(AppointmentItem item, string name) { m_Item = item; Name = name; }
@@ -298,6 +317,8 @@ namespace Microsoft.Office.Interop.Outlook
     /// <summary>The item's built-in fields and user properties, by name.</summary>
     public class ItemProperties : ComObject
     {
+        static ItemProperties() { Register(); }
+
         readonly List<ItemProperty> m_List = new List<ItemProperty>();
 
         internal ItemProperties(AppointmentItem item)
@@ -317,6 +338,8 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class ItemProperty : ComObject
     {
+        static ItemProperty() { Register(); }
+
         internal ItemProperty(string name, object value) { Name = name; Value = value; }
         public string Name { get; private set; }
         public object Value { get; private set; }
@@ -328,6 +351,8 @@ namespace Microsoft.Office.Interop.Outlook
     /// </summary>
     public class PropertyAccessor : ComObject
     {
+        static PropertyAccessor() { Register(); }
+
         const string PUBLIC_STRINGS = "http://schemas.microsoft.com/mapi/string/{00020329-0000-0000-C000-000000000046}/";
         readonly AppointmentItem m_Item;
 
@@ -352,10 +377,14 @@ namespace Microsoft.Office.Interop.Outlook
     /// <summary>The region's place in the inspector; Item is the item it shows.</summary>
     public class FormRegion : ComObject
     {
+        static FormRegion() { Register(); }
+
         public object Item { get; set; }
     }
 
     public class Application : ComObject
     {
+        static Application() { Register(); }
+
     }
 }
