@@ -20,6 +20,8 @@ static class Program
 ACTION: set:Subject=..|Location=..|Start=..|End=..|Attendees=..  save  saveclose  discard  reopen
         signin:USER (signs in on the region's page)  wait";
 
+    static bool s_Scripted;
+
     [STAThread]
     static int Main(string[] args)
     {
@@ -33,6 +35,7 @@ ACTION: set:Subject=..|Location=..|Start=..|End=..|Attendees=..  save  saveclose
             if (!key.StartsWith("--") || value == null) { Console.Error.WriteLine(Usage); return 2; }
             if (key == "--do") actions.Enqueue(value); else options[key.Substring(2)] = value;
         }
+        s_Scripted = actions.Count > 0;
         if (options.ContainsKey("log")) log4net.Config.BasicConfigurator.Configure();
         int step = int.Parse(Get(options, "step", "3000"));
 
@@ -95,7 +98,7 @@ ACTION: set:Subject=..|Location=..|Start=..|End=..|Attendees=..  save  saveclose
             if (displayed && shown == null) shown = factory;
         }
         if (shown == null) Console.WriteLine("No region shows");
-        System.Windows.Forms.Application.Run(new Inspector(item, shown, actions, step));
+        using (Inspector inspector = new Inspector(item, shown, actions, step)) inspector.ShowDialog();
     }
 
     static void Print(AppointmentItem item)
@@ -114,6 +117,8 @@ ACTION: set:Subject=..|Location=..|Start=..|End=..|Attendees=..  save  saveclose
         readonly FormRegionControl m_Region;
         readonly Queue<string> m_Actions;
         readonly Timer m_Timer = new Timer();
+        readonly int m_Step;
+        DateTime m_LastAction = DateTime.Now;
         readonly Dictionary<string, TextBox> m_Fields = new Dictionary<string, TextBox>();
         bool m_SaveOnClose;
 
@@ -149,8 +154,9 @@ ACTION: set:Subject=..|Location=..|Start=..|End=..|Attendees=..  save  saveclose
             Controls.Add(fields);
             ShowFields();
             m_Item.PropertyChange += Item_PropertyChange;
-            m_Timer.Interval = step;
-            m_Timer.Tick += delegate { NextAction(); };
+            m_Step = step;
+            m_Timer.Interval = 250;
+            m_Timer.Tick += delegate { Tick(); };
             Shown += delegate
             {
                 if (m_Region != null) m_Region.OnFormRegionShowing();
@@ -183,9 +189,23 @@ ACTION: set:Subject=..|Location=..|Start=..|End=..|Attendees=..  save  saveclose
             }
         }
 
-        void NextAction()
+        /// <summary>
+        /// Prints each message box the add-in shows; in a scripted run it is answered OK, and the
+        /// next action comes a step after the last one.
+        /// </summary>
+        void Tick()
         {
-            if (m_Actions.Count == 0 || m_Actions.Peek() == "reopen") { m_Timer.Stop(); if (m_Actions.Count > 0) Close(); return; }
+            foreach (Form box in System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+            {
+                if (box.Tag != null) continue;
+                box.Tag = "seen";
+                string text = (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(box);
+                Console.WriteLine("MessageBox '{0}': {1}", box.Text, text.Replace("\r", "").Replace("\n", " / "));
+                if (s_Scripted) { box.DialogResult = DialogResult.OK; m_LastAction = DateTime.Now; return; }
+            }
+            if (m_Actions.Count == 0 || (DateTime.Now - m_LastAction).TotalMilliseconds < m_Step) return;
+            m_LastAction = DateTime.Now;
+            if (m_Actions.Peek() == "reopen") { Close(); return; }
             string action = m_Actions.Dequeue();
             Console.WriteLine("Action: {0}", action);
             if (action.StartsWith("set:"))
@@ -207,7 +227,6 @@ ACTION: set:Subject=..|Location=..|Start=..|End=..|Attendees=..  save  saveclose
         /// <summary>Closing the inspector: saved first when asked, then the region is closed.</summary>
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            m_Timer.Stop();
             m_Item.PropertyChange -= Item_PropertyChange;
             if (m_SaveOnClose) m_Item.Save();
             Console.WriteLine("Inspector closing, Saved = {0}", m_Item.Saved);
@@ -216,6 +235,7 @@ ACTION: set:Subject=..|Location=..|Start=..|End=..|Attendees=..  save  saveclose
                 m_Region.OnFormRegionClosed();
                 m_Region.Dispose();
             }
+            m_Timer.Stop();
             base.OnFormClosing(e);
         }
     }

@@ -1,14 +1,16 @@
 #!/usr/bin/env bash
 # Starts the add-in as Outlook would, against the server stand-in on this machine:
-#   bash example/run.sh [--version 920RU5|915SP1|910SP3] [--login] [--no-url] [Example options...]
-# --login starts the server so that it asks for sign-in; --no-url leaves RsBaseURL out of the settings.
+#   bash example/run.sh [--version 920RU5|915SP1|910SP3] [--login] [--busy "START|END"]... [--no-url] [Example options...]
+# --login starts the server so that it asks for sign-in, --busy with every room taken for that time;
+# --no-url leaves RsBaseURL out of the settings.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-version=920RU5; login=; url=1; port=${PORT:-8642}
+version=920RU5; server_args=(); url=1; port=${PORT:-8642}
 while [ $# -gt 0 ]; do
   case "$1" in
     --version) version=$2; shift 2 ;;
-    --login) login=--login; shift ;;
+    --login) server_args+=(--login); shift ;;
+    --busy) server_args+=(--busy "$2"); shift 2 ;;
     --no-url) url=; shift ;;
     *) break ;;
   esac
@@ -27,7 +29,7 @@ mkdir -p "$reg/LocalMachine/software/alvavex/briravex"
   echo "<value name=\"ReAuthTimeout\" type=\"string\">15000</value>"
   echo "</values>"
 } > "$reg/LocalMachine/software/alvavex/briravex/values.xml"
-mono stubs/server/bin/Debug/net48/BriravexServer.exe --port "$port" $login &
+mono stubs/server/bin/Debug/net48/BriravexServer.exe --port "$port" "${server_args[@]}" &
 server=$!
 trap 'kill $server 2>/dev/null; rm -rf "$reg"' EXIT
 sleep 1

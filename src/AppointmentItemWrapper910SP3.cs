@@ -396,11 +396,12 @@ namespace TalviVo
         }
 
         /// <summary>
-        /// Reading an alert also clears it: it returns the stored flag and writes false.
+        /// Reading an alert also marks it as shown: it returns the stored flag and writes true, so
+        /// the alert shows once until ResetAlerts clears it.
         /// </summary>
         internal bool TriggerAlert(string key)
         {
-            return TriggerAlert(false, key);
+            return TriggerAlert(true, key);
         }
 
         /// <summary>

@@ -6,9 +6,9 @@ using log4net;
 namespace TalviVo
 {
     /// <summary>
-    /// Hidden form with a browser, built on IEWorker's STA thread: it posts to the page, waits for
-    /// that page to complete or for the timeout, hands the page's body to the completed handler and
-    /// ends its thread's message loop, all before the constructor returns.
+    /// Hidden form with a browser, built on IEWorker's STA thread: it posts to the page, pumps the
+    /// thread's messages until that page completes or the timeout passes, hands the page's body to
+    /// the completed handler and ends, all before the constructor returns, so the thread ends too.
     /// </summary>
     class IEForm920RU5 : Form
     {
@@ -65,7 +65,6 @@ namespace TalviVo
                 this.m_Handler(null, true, url);
             }
             this.Dispose();
-            Application.ExitThread();
             log.Info("IEForm() exit");
         }
 

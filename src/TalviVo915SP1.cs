@@ -227,6 +227,7 @@ namespace TalviVo
             // The first post goes to the recurrence page; its response then leads to a conflict
             // check or an update.
             UpdateRecurRS("OutlookSaveRecur.asp", Item);
+            Item.SetBriravexID();
 
             log.Info("TalviVo_FormRegionShowing() exit");
         }

@@ -68,10 +68,9 @@ namespace Microsoft.Office.Interop.Outlook
             StartTimeZone = new TimeZone();
         }
 
-        /// <summary>Sets a field, clears Saved and raises PropertyChange when the value changed.</summary>
+        /// <summary>Sets a field, clears Saved and raises PropertyChange, as any assignment does.</summary>
         void Set<T>(ref T field, T value, string name)
         {
-            if (EqualityComparer<T>.Default.Equals(field, value)) return;
             field = value;
             Changed(name);
         }

@@ -65,6 +65,7 @@ namespace Mono.WebKit
             {
                 string finalUrl = url;
                 string page = Fetch(ref finalUrl);
+                if (control.IsDisposed || !control.IsHandleCreated) return;
                 control.BeginInvoke((MethodInvoker)delegate
                 {
                     if (navigation != m_Navigation) return;

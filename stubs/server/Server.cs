@@ -1,11 +1,12 @@
 // Stand-in for the BRIRAVEX scheduling server: the .asp pages under RsBaseURL, served on 127.0.0.1.
-//   BriravexServer --port N [--rooms FILE] [--login]
+//   BriravexServer --port N [--rooms FILE] [--login] [--busy "yyyy-MM-dd HH:mm|yyyy-MM-dd HH:mm"]...
 // It reads each page's parameters from the query string and the form body, keeps the bookings by
 // OlID with the schedule id it hands out, books each into the first room of its room list that is
 // free for every occurrence, answers NOT_ALL_AVAIL when none is and RECUR_CONFLICT when an
 // occurrence of a series clashes, deletes on OutlookDelete and logs each notify. Its replies carry
 // key=value lines ending in CRLF and an RSData block. With --login every page answers with the
-// Login page until the browser sends the session cookie that Login.asp sets for a user name.
+// Login page until the browser sends the session cookie that Login.asp sets for a user name. Each
+// --busy books every room for that time, as other people's bookings.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -28,7 +29,7 @@ static class Server
         public string OlID, Desc, Room, Attendees, Notified;
         public int SchedID;
         public List<DateTime[]> Times = new List<DateTime[]>();
-        public string Dates { get { return string.Join(",", Times.Select(t => t[0].ToString(Format))); } }
+        public string Dates { get { return string.Join(",", Times.Select(t => t[0].ToString(Format) + "-" + t[1].ToString("HH:mm"))); } }
     }
 
     static readonly List<Room> Rooms = new List<Room>();
@@ -39,16 +40,29 @@ static class Server
     static void Main(string[] args)
     {
         string port = "8642", rooms = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "rooms.txt");
+        List<string> busy = new List<string>();
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "--port") port = args[++i];
             else if (args[i] == "--rooms") rooms = args[++i];
             else if (args[i] == "--login") s_AskLogin = true;
+            else if (args[i] == "--busy") busy.Add(args[++i]);
         }
         foreach (string line in File.ReadAllLines(rooms).Where(l => l.Trim().Length > 0 && !l.StartsWith("#")))
         {
             string[] f = line.Split(';');
             Rooms.Add(new Room { Name = f[0], Address = f.Length > 1 ? f[1] : "", Note = f.Length > 2 ? f[2] : "" });
+        }
+        foreach (string times in busy)
+        {
+            DateTime[] time = times.Split('|').Select(DateTime.Parse).ToArray();
+            foreach (Room room in Rooms)
+            {
+                Booking other = new Booking { OlID = "busy" + s_NextSchedID, SchedID = s_NextSchedID++, Room = room.Name, Desc = "Busy" };
+                other.Times.Add(time);
+                Bookings[other.OlID] = other;
+            }
+            Console.WriteLine("[server] every room is busy from {0} to {1}", time[0].ToString(Format), time[1].ToString(Format));
         }
         HttpListener listener = new HttpListener();
         listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -107,7 +121,7 @@ static class Server
             case "OutlookSave":
             case "OutlookSaveRecur":
             case "OutlookUpdate":
-                string previousRoom = booking == null ? null : booking.Room, previousDates = booking == null ? null : booking.Dates;
+                string previousRoom = booking == null ? null : booking.Room;
                 state = Book(p, ref booking, out message, out param);
                 if (booking == null) break;
                 Room room = Rooms.FirstOrDefault(r => r.Name == booking.Room);
@@ -117,7 +131,7 @@ static class Server
                 if (room != null && room.Note.Length > 0) { state |= UDF_POPUP; popup = room.Note; }
                 if (page == "OutlookUpdate")
                 {
-                    if (previousRoom == null) flags["NewBooking"] = "1";
+                    if (booking.Notified == null) flags["NewBooking"] = "1";
                     else if (previousRoom != booking.Room) flags["RoomChanged"] = booking.Room;
                 }
                 // A series whose dates moved since its last notification is notified by the server.
