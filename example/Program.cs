@@ -17,6 +17,7 @@ static class Program
   --subject TEXT  --location TEXT  --start ""yyyy-MM-dd HH:mm""  --end ""yyyy-MM-dd HH:mm""
   --attendees ""a@x;b@y""  --meeting  --recur daily|weekly|monthly|yearly  --interval N  --occurrences N
   --do ACTION (repeatable, one every --step ms, default 3000)  --log (the add-in's log on stdout)
+  --stay MS (keeps the add-in running after the last close)
 ACTION: set:Subject=..|Location=..|Start=..|End=..|Attendees=..  save  saveclose  discard  reopen
         signin:USER (signs in on the region's page)  wait";
 
@@ -65,6 +66,8 @@ ACTION: set:Subject=..|Location=..|Start=..|End=..|Attendees=..  save  saveclose
             Print(item);
         } while (actions.Count > 0 && actions.Peek() == "reopen" && actions.Dequeue() != null);
 
+        System.Threading.Thread.Sleep(int.Parse(Get(options, "stay", "0")));
+        Console.WriteLine("Add-in ending at {0:HH:mm:ss}", DateTime.Now);
         addIn.OnShutdown();
         Console.WriteLine("Add-in ended");
         Print(item);
@@ -229,7 +232,7 @@ ACTION: set:Subject=..|Location=..|Start=..|End=..|Attendees=..  save  saveclose
         {
             m_Item.PropertyChange -= Item_PropertyChange;
             if (m_SaveOnClose) m_Item.Save();
-            Console.WriteLine("Inspector closing, Saved = {0}", m_Item.Saved);
+            Console.WriteLine("Inspector closing at {0:HH:mm:ss}, Saved = {1}", DateTime.Now, m_Item.Saved);
             if (m_Region != null)
             {
                 m_Region.OnFormRegionClosed();

@@ -2,7 +2,7 @@
 // Mono.WebKit.WebBrowser) when MONO_BROWSER_ENGINE=webkit. Navigation.Go fetches the page with a
 // GET on a worker thread (Mono's control hands on no POST body), following redirects and keeping
 // cookies as a browser does, then raises the load events on the control's own thread. The
-// document answers its Url and its body's InnerHTML.
+// document answers its Url and its body's InnerHTML; the control shows the body as plain text.
 using System;
 using System.IO;
 using System.Net;
@@ -23,9 +23,26 @@ namespace Mono.WebKit
         IntPtr m_Handle;
         string m_Url;
         string m_Body;
+        Label m_View;
         int m_Navigation;
 
-        public bool Load(IntPtr handle, int width, int height) { m_Handle = handle; return true; }
+        public bool Load(IntPtr handle, int width, int height)
+        {
+            m_Handle = handle;
+            m_View = new Label { Dock = DockStyle.Fill, BackColor = System.Drawing.Color.White };
+            Control.FromHandle(handle).Controls.Add(m_View);
+            return true;
+        }
+
+        string Body
+        {
+            get { return m_Body; }
+            set
+            {
+                m_Body = value;
+                m_View.Text = WebUtility.HtmlDecode(Regex.Replace(value ?? "", "<[^>]+>", " "));
+            }
+        }
         public void Shutdown() { }
         public void FocusIn(FocusOption focus) { }
         public void FocusOut() { }
@@ -55,12 +72,20 @@ namespace Mono.WebKit
         public event ContextMenuEventHandler ContextMenuShown;
         public event NavigationRequestedEventHandler NavigationRequested;
 
-        /// <summary>A later navigation supersedes one still loading, as in a browser.</summary>
+        /// <summary>
+        /// A later navigation supersedes one still loading, as in a browser; the blank page loads
+        /// at once.
+        /// </summary>
         void Go(string url)
         {
             int navigation = Interlocked.Increment(ref m_Navigation);
             Control control = Control.FromHandle(m_Handle);
             if (LoadStarted != null) LoadStarted(this, new LoadStartedEventArgs(url, ""));
+            if (url == "about:blank")
+            {
+                Loaded(url, "");
+                return;
+            }
             ThreadPool.QueueUserWorkItem(delegate
             {
                 string finalUrl = url;
@@ -68,20 +93,23 @@ namespace Mono.WebKit
                 if (control.IsDisposed || !control.IsHandleCreated) return;
                 control.BeginInvoke((MethodInvoker)delegate
                 {
-                    if (navigation != m_Navigation) return;
-                    m_Url = finalUrl;
-                    Match body = Regex.Match(page, "<body[^>]*>(.*)</body>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
-                    m_Body = body.Success ? body.Groups[1].Value : page;
-                    if (LoadCommited != null) LoadCommited(this, new LoadCommitedEventArgs(finalUrl));
-                    if (LoadFinished != null) LoadFinished(this, new LoadFinishedEventArgs(finalUrl));
+                    if (navigation == m_Navigation) Loaded(finalUrl, page);
                 });
             });
+        }
+
+        void Loaded(string url, string page)
+        {
+            m_Url = url;
+            Match body = Regex.Match(page, "<body[^>]*>(.*)</body>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            Body = body.Success ? body.Groups[1].Value : page;
+            if (LoadCommited != null) LoadCommited(this, new LoadCommitedEventArgs(url));
+            if (LoadFinished != null) LoadFinished(this, new LoadFinishedEventArgs(url));
         }
 
         /// <summary>The page's text, or the error's; url becomes the address after redirects.</summary>
         static string Fetch(ref string url)
         {
-            if (url == "about:blank") return "";
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
@@ -115,8 +143,8 @@ namespace Mono.WebKit
                 {
                     case "get_Url": result = m_Browser.m_Url; break;
                     case "get_Body": result = new Dom(m_Browser, typeof(IElement)).GetTransparentProxy(); break;
-                    case "get_InnerHTML": result = m_Browser.m_Body; break;
-                    case "set_InnerHTML": m_Browser.m_Body = (string)call.Args[0]; break;
+                    case "get_InnerHTML": result = m_Browser.Body; break;
+                    case "set_InnerHTML": m_Browser.Body = (string)call.Args[0]; break;
                     case "Go":
                         if (call.Args[0] is string) m_Browser.Go((string)call.Args[0]);
                         break;

@@ -62,17 +62,17 @@ static class Server
                 other.Times.Add(time);
                 Bookings[other.OlID] = other;
             }
-            Console.WriteLine("[server] every room is busy from {0} to {1}", time[0].ToString(Format), time[1].ToString(Format));
+            Log("every room is busy from {0} to {1}", time[0].ToString(Format), time[1].ToString(Format));
         }
         HttpListener listener = new HttpListener();
         listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
         listener.Start();
-        Console.WriteLine("[server] listening on http://127.0.0.1:{0}/ with {1} rooms{2}", port, Rooms.Count, s_AskLogin ? ", sign-in asked" : "");
+        Log("listening on http://127.0.0.1:{0}/ with {1} rooms{2}", port, Rooms.Count, s_AskLogin ? ", sign-in asked" : "");
         while (true)
         {
             HttpListenerContext context = listener.GetContext();
             try { Handle(context); }
-            catch (Exception e) { Console.WriteLine("[server] error: {0}", e); }
+            catch (Exception e) { Log("error: {0}", e); }
             finally { context.Response.Close(); }
         }
     }
@@ -85,7 +85,7 @@ static class Server
             using (StreamReader reader = new StreamReader(request.InputStream))
                 p.Add(HttpUtility.ParseQueryString(reader.ReadToEnd()));
         string page = Path.GetFileNameWithoutExtension(request.Url.AbsolutePath);
-        Console.WriteLine("[server] {0} {1}.asp {2}", request.HttpMethod, page,
+        Log("{0} {1}.asp {2}", request.HttpMethod, page,
             string.Join(" ", new[] { "OlID", "RsSchedID", "SchedID", "State", "Desc", "Start", "End", "IsRecurring", "AttendeeList", "EmailFlags", "User" }
                 .Where(k => p[k] != null).Select(k => k + "=" + p[k])));
 
@@ -94,7 +94,7 @@ static class Server
         {
             if (!string.IsNullOrEmpty(p["User"]))
             {
-                Console.WriteLine("[server] SIGNED IN {0}", p["User"]);
+                Log("SIGNED IN {0}", p["User"]);
                 context.Response.SetCookie(new Cookie("RsSession", p["User"], "/"));
                 context.Response.Redirect(p["ReturnUrl"] ?? request.Url.ToString());
                 return;
@@ -104,7 +104,7 @@ static class Server
         }
         if (s_AskLogin && session == null)
         {
-            Console.WriteLine("[server] not signed in: Login page");
+            Log("not signed in: Login page");
             Reply(context, LoginPage(request.Url.ToString()));
             return;
         }
@@ -137,7 +137,7 @@ static class Server
                 // A series whose dates moved since its last notification is notified by the server.
                 if (page == "OutlookSaveRecur" && booking.Times.Count > 1 && booking.Notified != null && booking.Notified != booking.Dates)
                 {
-                    Console.WriteLine("[server] NOTIFY by the server OlID={0} SchedID={1} Dates={2}", booking.OlID, booking.SchedID, booking.Dates);
+                    Log("NOTIFY by the server OlID={0} SchedID={1} Dates={2}", booking.OlID, booking.SchedID, booking.Dates);
                     booking.Notified = booking.Dates;
                     notificationSent = true;
                     lines.Append("OL_NotificationSent=1\r\n");
@@ -154,11 +154,11 @@ static class Server
                 if (booking != null)
                 {
                     booking.Attendees = p["AttendeeList"];
-                    Console.WriteLine("[server] ATTENDEES OlID={0} {1}", booking.OlID, booking.Attendees);
+                    Log("ATTENDEES OlID={0} {1}", booking.OlID, booking.Attendees);
                 }
                 break;
             case "OutlookNotify":
-                Console.WriteLine("[server] NOTIFY OlID={0} SchedID={1} State={2} EmailFlags={3}", p["OlID"], p["SchedID"], p["State"], string.Join(",", p.GetValues("EmailFlags") ?? new string[0]));
+                Log("NOTIFY OlID={0} SchedID={1} State={2} EmailFlags={3}", p["OlID"], p["SchedID"], p["State"], string.Join(",", p.GetValues("EmailFlags") ?? new string[0]));
                 if (booking != null) booking.Notified = booking.Dates;
                 break;
             case "OutlookDelete":
@@ -167,11 +167,11 @@ static class Server
                     DateTime start;
                     DateTime.TryParse(p["Start"], out start);
                     if (booking.Times.Count > 1 && booking.Times.RemoveAll(t => t[0] == start && t[0] != booking.Times[0][0]) > 0)
-                        Console.WriteLine("[server] DELETED occurrence {0} of OlID={1}", p["Start"], booking.OlID);
+                        Log("DELETED occurrence {0} of OlID={1}", p["Start"], booking.OlID);
                     else
                     {
                         Bookings.Remove(booking.OlID);
-                        Console.WriteLine("[server] DELETED OlID={0} SchedID={1}", booking.OlID, booking.SchedID);
+                        Log("DELETED OlID={0} SchedID={1}", booking.OlID, booking.SchedID);
                     }
                     booking = null;
                 }
@@ -193,6 +193,11 @@ static class Server
 
         string summary = booking == null ? "No booking." : string.Format("Booking {0}: {1}, {2}, {3}", booking.SchedID, booking.Desc, booking.Room ?? "no room", booking.Dates);
         Reply(context, string.Format("<html><body><h3>{0}</h3><p>{1}</p><pre>\r\n{2}</pre>{3}</body></html>", page, HttpUtility.HtmlEncode(summary), lines, data));
+    }
+
+    static void Log(string format, params object[] args)
+    {
+        Console.WriteLine("[server " + DateTime.Now.ToString("HH:mm:ss") + "] " + string.Format(format, args));
     }
 
     static string LoginPage(string returnUrl)
@@ -252,7 +257,7 @@ static class Server
         booking.Desc = p["Desc"];
         booking.Attendees = p["AttendeeList"];
         if (added || before != booking.Room + booking.Dates + booking.Desc)
-            Console.WriteLine("[server] {0} OlID={1} SchedID={2} Room={3} Desc={4} Dates={5}", added ? "BOOKED" : "UPDATED",
+            Log("{0} OlID={1} SchedID={2} Room={3} Desc={4} Dates={5}", added ? "BOOKED" : "UPDATED",
                 booking.OlID, booking.SchedID, booking.Room, booking.Desc, booking.Dates);
         return state;
     }
