@@ -208,8 +208,12 @@ ACTION: set:Subject=..|Location=..|Start=..|End=..|Attendees=..  save  saveclose
             }
             if (m_Actions.Count == 0 || (DateTime.Now - m_LastAction).TotalMilliseconds < m_Step) return;
             m_LastAction = DateTime.Now;
-            if (m_Actions.Peek() == "reopen") { Close(); return; }
-            string action = m_Actions.Dequeue();
+            // Run outside the timer's tick, so that this timer still answers the boxes the action shows.
+            BeginInvoke((MethodInvoker)delegate { RunAction(m_Actions.Peek() == "reopen" ? "reopen" : m_Actions.Dequeue()); });
+        }
+
+        void RunAction(string action)
+        {
             Console.WriteLine("Action: {0}", action);
             if (action.StartsWith("set:"))
             {
@@ -218,7 +222,7 @@ ACTION: set:Subject=..|Location=..|Start=..|End=..|Attendees=..  save  saveclose
             }
             else if (action == "save") m_Item.Save();
             else if (action == "saveclose") { m_SaveOnClose = true; Close(); }
-            else if (action == "discard") Close();
+            else if (action == "discard" || action == "reopen") Close();
             else if (action.StartsWith("signin:") && m_Region != null)
             {
                 WebBrowser browser = m_Region.Controls.OfType<WebBrowser>().First();
