@@ -22,7 +22,7 @@ trap 'kill $server 2>/dev/null; rm -rf "$reg"' EXIT
 sleep 1
 runner=$(find ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48 -name xunit.console.exe)
 set +e
-MONO_REGISTRY_PATH=$reg MONO_BROWSER_ENGINE=webkit TALVIVO_TEST_PORT=$port xvfb-run -a mono "$runner" tests/bin/Debug/net48/TalviVo.Tests.dll -noshadow | tee "$reg/tests.log"
+MONO_REGISTRY_PATH=$reg MONO_BROWSER_ENGINE=webkit TALVIVO_SERVER_LOG=$reg/server.log xvfb-run -a mono "$runner" tests/bin/Debug/net48/TalviVo.Tests.dll -noshadow | tee "$reg/tests.log"
 rc=${PIPESTATUS[0]}
 set -e
 summary=$(grep -E "Total: [0-9]+" "$reg/tests.log" | tail -1)
