@@ -81,12 +81,13 @@ namespace TalviVo.Tests
         public void EditIsSavedThenNotifiedAndNotSentAgainWhenNothingChanged()
         {
             AppointmentItem item = Helpers.NewItem();
-            // As the server will book it, so that its reply changes nothing.
+            // Booked before, as the server will book it, so that its reply changes nothing.
             item.Location = "|Room 1|";
             item.Recipients.Add("room1@rooms.test");
             using (TalviVoHelper920RU5 helper = new TalviVoHelper920RU5())
             using (AppointmentItemWrapper920RU5 wrapper = new AppointmentItemWrapper920RU5(item))
             {
+                wrapper.RsSchedId = 5;
                 wrapper.SavedBefore = true;
                 wrapper.IsNew = true;
                 helper.ProcessRSEdit(wrapper, true, false);
