@@ -33,10 +33,15 @@ namespace TalviVo.Tests
         [Fact]
         public void OnlyTheRegionOfTheAddInsVersionShows()
         {
-            new ThisAddIn().version = versions.ver915SP1;
+            ThisAddIn addIn = new ThisAddIn();
             IFormRegionFactory[] factories = { new TalviVo910SP3.TalviVoFactory(), new TalviVo915SP1.TalviVoFactory(), new TalviVo920RU5.TalviVoFactory() };
-            bool[] shown = factories.Select(f => f.IsDisplayedForItem(Helpers.NewItem(), OlFormRegionMode.olFormRegionCompose, OlFormRegionSize.olFormRegionTypeAdjoining)).ToArray();
-            Assert.Equal(new[] { false, true, false }, shown);
+            versions[] all = { versions.ver910SP3, versions.ver915SP1, versions.ver920RU5 };
+            foreach (versions version in all)
+            {
+                addIn.version = version;
+                Assert.Equal(all.Select(v => v == version),
+                    factories.Select(f => f.IsDisplayedForItem(Helpers.NewItem(), OlFormRegionMode.olFormRegionCompose, OlFormRegionSize.olFormRegionTypeAdjoining)));
+            }
         }
 
         [Fact]
