@@ -15,8 +15,6 @@ namespace Microsoft.Office.Tools
         public event EventHandler Startup;
         public event EventHandler Shutdown;
 
-        public OutlookInterop.Application Application { get; set; }
-
         public void OnStartup() { if (Startup != null) Startup(this, EventArgs.Empty); }
         public void OnShutdown() { if (Shutdown != null) Shutdown(this, EventArgs.Empty); }
     }
@@ -26,8 +24,6 @@ namespace Microsoft.Office.Tools.Outlook
 {
     public interface IFormRegion
     {
-        OutlookInterop.FormRegion OutlookFormRegion { get; }
-        object OutlookItem { get; }
     }
 
     public interface IFormRegionFactory
@@ -76,20 +72,15 @@ namespace Microsoft.Office.Tools.Outlook
             : base(cancel)
         {
             OutlookItem = outlookItem;
-            FormRegionMode = formRegionMode;
-            FormRegionSize = formRegionSize;
         }
         public object OutlookItem { get; private set; }
-        public OutlookInterop.OlFormRegionMode FormRegionMode { get; private set; }
-        public OutlookInterop.OlFormRegionSize FormRegionSize { get; private set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class FormRegionMessageClassAttribute : Attribute
     {
         public const string Appointment = "IPM.Appointment";
-        public FormRegionMessageClassAttribute(string messageClass) { MessageClass = messageClass; }
-        public string MessageClass { get; private set; }
+        public FormRegionMessageClassAttribute(string messageClass) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
