@@ -201,6 +201,28 @@ namespace TalviVo.Tests
         }
 
         [Fact]
+        public void Region915SP1ChecksTheSeriesThenBooksAndNotifiesItOnSaveAndClose()
+        {
+            AppointmentItem item = Helpers.NewItem();
+            item.GetRecurrencePattern().Occurrences = 2;
+            item.GetRecurrencePattern().NoEndDate = false;
+            int mark = Helpers.ServerLog("GET Outlook").Count;
+            using (Dialogs dialogs = new Dialogs())
+            using (FormRegionControl region = (FormRegionControl)((IFormRegionFactory)new TalviVo915SP1.TalviVoFactory()).CreateFormRegion(new FormRegion { Item = item }))
+            {
+                region.OnFormRegionShowing();
+                Assert.True(Helpers.PumpUntil(() => Helpers.ServerLog("GET Outlook").Count >= mark + 4));
+                Assert.Equal(new[] { "OutlookSaveRecur.asp", "OutlookCheckRecurConflicts.asp", "OutlookUpdate.asp", "OutlookDisplay.asp" },
+                    Helpers.ServerLog("GET Outlook").Skip(mark).Select(l => l.Split(' ')[3]));
+                item.Save();
+                region.OnFormRegionClosed();
+            }
+            using (AppointmentItemWrapper920RU5 wrapper = new AppointmentItemWrapper920RU5(item))
+                Assert.NotEqual(0, wrapper.RsSchedId);
+            Assert.Contains("State=New", Helpers.ServerLog(Helpers.Id(item)).Single(l => l.Contains("] NOTIFY ")));
+        }
+
+        [Fact]
         public void Reply915SP1ShowsThePopupThenTheServersMessage()
         {
             const string reply = "x\r\n<RSData><Page name=\"OutlookUpdate\"/><Response code=\"34\"/><Message><Body>No room is free.</Body></Message>" +
