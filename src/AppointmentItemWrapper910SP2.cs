@@ -102,13 +102,10 @@ namespace TalviVo {
 
         internal bool OpenedByGuest {
             get {
-                // Any meeting status, whether organized or received, counts as a guest here, not
-                // only a received meeting.
+                // Only a received meeting counts as a guest's; the organizer's own meeting does not.
                 bool isGuest = IsValid;
                 if ( isGuest ) {
-                    isGuest &=
-                        Item.MeetingStatus == Outlook.OlMeetingStatus.olMeeting ||
-                        Item.MeetingStatus == Outlook.OlMeetingStatus.olMeetingReceived;
+                    isGuest &= Item.MeetingStatus == Outlook.OlMeetingStatus.olMeetingReceived;
                     log.InfoFormat( "OpenedByGuest: result: {0}, meetingStatus: {1}", isGuest, Item.MeetingStatus );
                 } else {
                     log.Info( "OpenedByGuest: Item is Invalid" );
@@ -258,9 +255,10 @@ namespace TalviVo {
                                         now.Minute.ToString( "00" ) ).Append( now.Second.ToString( "00" ) ).Append(
                                             ( new Random().Next( 998 ) + 1 ).ToString( "000" ) ).ToString();
 
-                            // Written through the parent's own SetProperty, so it only raises the
-                            // parent's change flag and this wrapper's Save() does not write it.
+                            // Written on the parent; its change flag is carried over so that this
+                            // wrapper's Save() also saves the parent.
                             p.SetProperty( BRIRAVEX_ENTRY_ID, m_OlId );
+                            m_ParentPropertiesChanged |= p.m_PropertiesChanged;
                         }
                     } finally {
                         DisposeParentItem( ref p );
@@ -285,8 +283,9 @@ namespace TalviVo {
         internal string Stamp { get { return GetParentString( LAST_SAVED_STAMP ); } set { SetParentProperty( LAST_SAVED_STAMP, value ); } }
 
         /// <summary>
-        /// Builds the current fingerprint of the recurrence and display fields; OrigSched and
-        /// RecurState are removed so the value is the same no matter which occurrence computes it.
+        /// Builds the current fingerprint of the recurrence and display fields; OrigSched,
+        /// RecurState and RecurrenceState are removed so the value is the same no matter which
+        /// occurrence computes it.
         /// </summary>
         private string GetStamp() {
             WebSubmitter910SP2 submitter = GetRecurQuery( new WebSubmitter910SP2() );
@@ -297,6 +296,7 @@ namespace TalviVo {
                 submitter = p.GetDisplayQuery( submitter );
                 submitter.RemoveItem( "OrigSched" );
                 submitter.RemoveItem( "RecurState" );
+                submitter.RemoveItem( "RecurrenceState" );
             } finally {
                 DisposeParentItem( ref p );
             }

@@ -309,9 +309,10 @@ namespace TalviVo
                                 .Append(dt.Minute.ToString("00"))
                                 .Append(dt.Second.ToString("00"))
                                 .Append((new Random().Next(998) + 1).ToString("000")).ToString();
-                            // Set on the master but not saved here; it is saved only if the
-                            // master's flags are saved later.
+                            // Set on the master but not saved here; its change flag is carried
+                            // over so that Save() saves the master.
                             p.SetProperty(BRIRAVEX_ENTRY_ID, m_OlId);
+                            m_ParentPropertiesChanged |= p.m_PropertiesChanged;
                         }
                     }
                     finally

@@ -169,8 +169,10 @@ namespace TalviVo
                         parent.Item.Save();
                     }
                 }
-                catch
-                { }
+                catch (System.Exception ex)
+                {
+                    log.Error("SavedBefore could not be stored", ex);
+                }
                 DisposeParentItem(ref parent);
             }
         }
@@ -420,6 +422,7 @@ namespace TalviVo
                         log.Info("SetBriravexID - m_OlId not null, setting property...");
 
                         parent.SetProperty(BRIRAVEX_ENTRY_ID, m_OlId);
+                        m_ParentPropertiesChanged |= parent.m_PropertiesChanged;
                     }
                     else
                     {
@@ -625,9 +628,16 @@ namespace TalviVo
         {
             get
             {
-                // Either this item or its master being unsaved leaves the whole booking unsaved
-                // only when both report false.
-                return Item.Saved || GetParent().Item.Saved;
+                // Either this item or its master being unsaved leaves the whole booking unsaved.
+                AppointmentItemWrapper920 parent = GetParent();
+                try
+                {
+                    return Item.Saved && parent.Item.Saved;
+                }
+                finally
+                {
+                    DisposeParentItem(ref parent);
+                }
             }
         }
         #endregion

@@ -157,7 +157,10 @@ namespace TalviVo
                             parent.Item.Save();
                         }
                     }
-                    catch { }
+                    catch (System.Exception ex)
+                    {
+                        log.Error("SavedBefore could not be stored", ex);
+                    }
                 }
                 finally
                 {
@@ -416,6 +419,7 @@ namespace TalviVo
                     {
                         log.Info("SetBriravexID - m_OlId not null, setting property...");
                         parent.SetProperty(BRIRAVEX_ENTRY_ID, m_OlId);
+                        m_ParentPropertiesChanged |= parent.m_PropertiesChanged;
                     }
                     else
                     {
@@ -626,8 +630,19 @@ namespace TalviVo
 
         internal bool Saved
         {
-            // The parent obtained here is never disposed, unlike the other uses of GetParent.
-            get { return Item.Saved || GetParent().Item.Saved; }
+            // Either this item or its series master being unsaved leaves the booking unsaved.
+            get
+            {
+                AppointmentItemWrapper920RU5 parent = GetParent();
+                try
+                {
+                    return Item.Saved && parent.Item.Saved;
+                }
+                finally
+                {
+                    DisposeParentItem(ref parent);
+                }
+            }
         }
 
         internal void Save()

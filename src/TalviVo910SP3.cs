@@ -310,7 +310,7 @@ namespace TalviVo
         string html = null;
 
         log.InfoFormat("(wbRS.Document != null) ? {0}; (wbRS.Document.Body != null) ? {1}",
-          wbRS.Document != null, wbRS.Document.Body != null);
+          wbRS.Document != null, wbRS.Document != null && wbRS.Document.Body != null);
         if ((null != wbRS.Document) && (null != wbRS.Document.Body))
         {
           html = wbRS.Document.Body.InnerHtml;

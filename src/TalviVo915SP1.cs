@@ -344,7 +344,7 @@ namespace TalviVo
             string result = string.Empty;
             string innerHTML = null;
 
-            log.InfoFormat("(wbRS.Document != null) ? {0}; (wbRS.Document.Body != null) ? {1}", wbRS.Document != null, wbRS.Document.Body != null);
+            log.InfoFormat("(wbRS.Document != null) ? {0}; (wbRS.Document.Body != null) ? {1}", wbRS.Document != null, wbRS.Document != null && wbRS.Document.Body != null);
             if (wbRS.Document != null && wbRS.Document.Body != null)
             {
                 innerHTML = wbRS.Document.Body.InnerHtml;

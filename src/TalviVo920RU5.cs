@@ -230,10 +230,9 @@ namespace TalviVo
             int saved;
             bool isAnchor = false;
 
-            // This line reads Document.Body even when Document is null, so the log call can throw.
             log.InfoFormat("(wbRS.Document != null) ? {0}; (wbRS.Document.Body != null) ? {1}",
                 this.wbRS.Document != null,
-                this.wbRS.Document.Body != null);
+                this.wbRS.Document != null && this.wbRS.Document.Body != null);
             if (this.wbRS.Document != null && this.wbRS.Document.Body != null)
             {
                 buffer = this.wbRS.Document.Body.InnerHtml;

@@ -133,17 +133,20 @@ namespace TalviVo
                         while (!m_StopDeleteThread)
                         {
                             // It iterates a copy of the keys so entries can be removed inside the
-                            // loop.
-                            var itemIds = new List<string>(_deletedQ.Keys);
+                            // loop. The queue is shared with the UI thread, so each entry is read
+                            // and taken off under its lock, and posted after that.
+                            List<string> itemIds;
+                            lock (_deletedQ) itemIds = new List<string>(_deletedQ.Keys);
                             RsDeletedItem item;
                             foreach (string key in itemIds)
                             {
-                                item = _deletedQ[key];
-                                if ((DateTime.Now - item.Added).TotalMilliseconds > m_DeleteTimeout)
+                                lock (_deletedQ)
                                 {
-                                    helper.ProcessRSDeleteInternal(item.Item);
+                                    if (!_deletedQ.TryGetValue(key, out item) || (DateTime.Now - item.Added).TotalMilliseconds <= m_DeleteTimeout)
+                                        continue;
                                     _deletedQ.Remove(key);
                                 }
+                                helper.ProcessRSDeleteInternal(item.Item);
                             }
                             Thread.Sleep(m_DeleteTimeout);
                         }
@@ -306,6 +309,7 @@ namespace TalviVo
             if (i.Item.RecurrenceState == Outlook.OlRecurrenceState.olApptNotRecurring //non-Recurring item
                 || i.Item.RecurrenceState == Outlook.OlRecurrenceState.olApptMaster) //First Occurrence
             {
+                lock (_deletedQ)
                 if (i.IsLiveMeeting && _deletedQ.ContainsKey(itemId) && !_deletedQ[itemId].Item.IsLiveMeeting) 
                 {
                     log.InfoFormat("CancelLMDelete:: delete request with key [{0}] was canceled",
@@ -382,6 +386,7 @@ namespace TalviVo
         /// </summary>
         internal bool ProcessRSDelete(SelectedItem920RU5 si)
         {
+            lock (_deletedQ)
             if (!_deletedQ.ContainsKey(si.BriravexId))
             {
                 log.InfoFormat("ProcessRSDelete::() adding item to delete Q: {0}",
@@ -420,6 +425,7 @@ namespace TalviVo
             log.Info("ProcessAllPendingDeletes() enter; going to delete all pending items");
             m_StopDeleteThread = true;
             using (TalviVoHelper920RU5 helper = new TalviVoHelper920RU5())
+            lock (_deletedQ)
             {
                 var itemIds = new List<string>(_deletedQ.Keys);
                 RsDeletedItem item;
@@ -930,12 +936,14 @@ namespace TalviVo
 
             string loc = generatedLocation;
             // output still holds the three-character "{0}", so the trimmed result is at most 252
-            // characters. A 200-character template leaves 55 characters for the generated text.
+            // characters. A 200-character template leaves 55 characters for the generated text; a
+            // template of 255 or more keeps none. The user's text may hold braces, so the
+            // placeholder is replaced rather than formatted.
             if (output.Length + loc.Length > 255)
             {
-                loc = loc.Substring(0, 255 - output.Length);
+                loc = loc.Substring(0, Math.Max(0, 255 - output.Length));
             }
-            output = string.Format(output, loc).Replace(delim + delim, string.Empty);
+            output = output.Replace("{0}", loc).Replace(delim + delim, string.Empty);
 
             log.InfoFormat("ParseLocation() exit - result = '{0}'", output);
             return string.IsNullOrEmpty(output) ? null : output;
@@ -1018,7 +1026,7 @@ namespace TalviVo
                 int pos1 = buf.IndexOf(key + "=");
                 log.InfoFormat("pos1 = {0}", pos1);
 
-                if (pos1 > 0)
+                if (pos1 >= 0)
                 {
                     pos1 += key.Length + "=".Length;
                     int pos2 = buf.IndexOf(delim, pos1);

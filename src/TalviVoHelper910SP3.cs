@@ -669,10 +669,11 @@ namespace TalviVo
 			// 255 character limit on Outlook Location
 			if (renderedLocation.Length + wizLocation.Length > 255)
 			{
-				wizLocation = wizLocation.Substring(0, 255 - renderedLocation.Length);
+				wizLocation = wizLocation.Substring(0, Math.Max(0, 255 - renderedLocation.Length));
 			}
 
-			renderedLocation = String.Format(renderedLocation, wizLocation);
+			// The user's text may hold braces, so the placeholder is replaced rather than formatted.
+			renderedLocation = renderedLocation.Replace("{0}", wizLocation);
 			renderedLocation = renderedLocation.Replace(delim + delim, String.Empty);
 
 			log.InfoFormat("ParseLocation() exit - result = '{0}'", renderedLocation);
@@ -758,7 +759,7 @@ namespace TalviVo
 				Int32 p1 = buf.IndexOf(key + "=");
 				log.InfoFormat("pos1 = {0}", p1);
 
-				if (p1 > 0)
+				if (p1 >= 0)
 				{
 					// Account for the "="
 					p1 += key.Length + 1;

@@ -900,15 +900,15 @@ namespace TalviVo
       // The length check counts the whole template, including the delimiters and the "{0}"
       // placeholder. Only the generated text is shortened, so the user's part is never cut. For
       // example, a 200-character template with 80 generated characters keeps the first 55
-      // generated characters.
+      // generated characters, and a template of 255 or more keeps none.
       if ((existingLocation.Length + loc.Length) > 255)
       {
-        loc = loc.Substring (0, 255 - existingLocation.Length);
+        loc = loc.Substring (0, Math.Max (0, 255 - existingLocation.Length));
       }
 
-      // The template is used as a format string, so the generated text replaces the "{0}" left
-      // between the delimiters.
-      existingLocation = string.Format (existingLocation, loc);
+      // The generated text replaces the "{0}" left between the delimiters; the template is not
+      // used as a format string, since the user's text may hold braces.
+      existingLocation = existingLocation.Replace ("{0}", loc);
       // When the generated text is empty, the empty pair of delimiters is removed, so "Room A||"
       // becomes "Room A". An empty result is returned as null.
       existingLocation = existingLocation.Replace (delim + delim, string.Empty);
@@ -1015,7 +1015,7 @@ namespace TalviVo
         int pos1 = buf.IndexOf (key + "=");
         log.InfoFormat ("pos1 = {0}", pos1);
 
-        if (pos1 > 0)
+        if (pos1 >= 0)
         {
           // skip key and equal sign
           pos1 += key.Length + 1;

@@ -192,9 +192,9 @@ namespace TalviVo
             {
               string name = onevalue.Substring(0, equalityPos).Trim();
               string value = onevalue.Substring(equalityPos + 1);
-              // The cookie path is baseUrl when it is set, otherwise "/". The domain is the
-              // request host.
-              cookies.Add(new Cookie(name, value, baseUrl ?? "/", theUrl.Host));
+              // The cookie path is the path of baseUrl when it is set, otherwise "/". The domain
+              // is the request host.
+              cookies.Add(new Cookie(name, value, baseUrl != null ? new Uri(baseUrl).AbsolutePath : "/", theUrl.Host));
             }
           }
           catch (Exception ex)

@@ -193,7 +193,7 @@ namespace TalviVo
 
         /// <summary>
         /// Copies the browser's saved cookies for the URL into the request, scoped to the host and
-        /// to baseUrl or "/" as path.
+        /// to the path of baseUrl or "/".
         /// </summary>
         private CookieContainer GetCookieContainerForUrl()
         {
@@ -220,7 +220,7 @@ namespace TalviVo
                             string cookieName = value.Substring(0, index).Trim();
                             string cookieValue = value.Substring(index + 1);
                             Cookie cookie = new Cookie(cookieName, cookieValue,
-                                baseUrl != null ? baseUrl : "/", uri.Host);
+                                baseUrl != null ? new Uri(baseUrl).AbsolutePath : "/", uri.Host);
                             cookies.Add(cookie);
                         }
                     }

@@ -212,11 +212,11 @@ namespace TalviVo {
 	                        string cookname = cookpair.Substring(0, pos).Trim();
 	                        string cookvalue = cookpair.Substring(pos+1);
 	                        
-	                        // Each cookie gets baseUrl as its path, or "/" when no base was given,
+	                        // Each cookie gets the path of baseUrl, or "/" when no base was given,
 	                        // and the request host as its domain. A pair that Cookie or the
 	                        // container rejects is logged and skipped, so the other cookies still
 	                        // go out.
-	                        cookieCont.Add(new Cookie(cookname, cookvalue, this.baseUrl??"/", modUri.Host));
+	                        cookieCont.Add(new Cookie(cookname, cookvalue, this.baseUrl != null ? new Uri(this.baseUrl).AbsolutePath : "/", modUri.Host));
 	                    }
                     }catch(Exception ex)
                     {

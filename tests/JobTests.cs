@@ -48,7 +48,7 @@ namespace TalviVo.Tests
         public void ReplyIsAppliedToTheItem()
         {
             AppointmentItem item = Helpers.NewItem();
-            item.Location = "Hall |old| note";
+            item.Location = "Hall {1} |old| note";
             using (TalviVoHelper920RU5 helper = new TalviVoHelper920RU5())
             using (AppointmentItemWrapper920RU5 wrapper = new AppointmentItemWrapper920RU5(item))
             {
@@ -57,7 +57,7 @@ namespace TalviVo.Tests
                 Assert.Equal(0, helper.HandleResponse(out page, out schedId, wrapper, Booked, false, 0, false));
                 Assert.Equal("OutlookSave", page);
                 Assert.Equal(42, wrapper.RsSchedId);
-                Assert.Equal("Hall |Room 1| note", item.Location);
+                Assert.Equal("Hall {1} |Room 1| note", item.Location);
             }
         }
 
@@ -166,6 +166,7 @@ namespace TalviVo.Tests
         public void Edit910SP3PostsRecurrenceAndUpdateThenNotifiesWithTheEmailFlagsOfAReply()
         {
             AppointmentItem item = Helpers.NewItem();
+            item.Location = "Hall {A}";
             item.GetRecurrencePattern().Occurrences = 2;
             item.GetRecurrencePattern().NoEndDate = false;
             using (TalviVoHelper910SP3 helper = new TalviVoHelper910SP3())
@@ -178,6 +179,7 @@ namespace TalviVo.Tests
             List<string> pages = Helpers.ServerLog(Helpers.Id(item)).Where(l => l.Contains(" GET ")).ToList();
             Assert.Equal(new[] { "OutlookSaveRecur.asp", "OutlookUpdate.asp", "OutlookNotify.asp" }, pages.Select(l => l.Split(' ')[3]));
             Assert.Contains("EmailFlags=RoomChanged=Room 2", pages[2]);
+            Assert.Equal("Hall {A}|Room 1|", item.Location);
         }
 
         [Fact]
@@ -204,6 +206,7 @@ namespace TalviVo.Tests
         public void Region915SP1ChecksTheSeriesThenBooksAndNotifiesItOnSaveAndClose()
         {
             AppointmentItem item = Helpers.NewItem();
+            item.Location = "Hall {A}";
             item.GetRecurrencePattern().Occurrences = 2;
             item.GetRecurrencePattern().NoEndDate = false;
             int mark = Helpers.ServerLog("GET Outlook").Count;
@@ -220,6 +223,7 @@ namespace TalviVo.Tests
             using (AppointmentItemWrapper920RU5 wrapper = new AppointmentItemWrapper920RU5(item))
                 Assert.NotEqual(0, wrapper.RsSchedId);
             Assert.Contains("State=New", Helpers.ServerLog(Helpers.Id(item)).Single(l => l.Contains("] NOTIFY ")));
+            Assert.Equal("Hall {A}|Room 1|", item.Location);
         }
 
         [Fact]

@@ -88,11 +88,11 @@ namespace TalviVo.Tests
         }
 
         [Fact]
-        public void AValueIsReadOnlyAfterTheReplysStartAndUpToItsEnd()
+        public void AValueIsReadFromAnyLineUpToItsEnd()
         {
             int schedId;
             Show("OL_SchedID=5\r\n", out schedId);
-            Assert.Equal(0, schedId);
+            Assert.Equal(5, schedId);
             Show("x\r\nOL_SchedID=6", out schedId);
             Assert.Equal(0, schedId);
             Show("x\r\nOL_SchedID=7\r\n", out schedId);
@@ -180,6 +180,61 @@ namespace TalviVo.Tests
             }
             Assert.Empty(Helpers.ServerLog(Helpers.Id(guest)));
             Assert.Empty(Helpers.ServerLog(Helpers.Id(unsaved)));
+        }
+    }
+
+    /// <summary>The rules for an occurrence, whose booking lives on its series master.</summary>
+    public class SeriesRules
+    {
+        /// <summary>A saved occurrence of a saved series that has no id yet.</summary>
+        static AppointmentItem Occurrence()
+        {
+            AppointmentItem master = new AppointmentItem { Subject = "Series", Start = new DateTime(2027, 5, 3, 9, 0, 0), End = new DateTime(2027, 5, 3, 10, 0, 0) };
+            master.MeetingStatus = OlMeetingStatus.olMeeting;
+            master.GetRecurrencePattern().Occurrences = 3;
+            AppointmentItem occurrence = new AppointmentItem { Subject = "Series", Start = master.Start.AddDays(1), End = master.End.AddDays(1), Parent = master, RecurrenceState = OlRecurrenceState.olApptOccurrence };
+            master.Saved = occurrence.Saved = true;
+            return occurrence;
+        }
+
+        [Fact]
+        public void AnIdMadeForAnOccurrenceIsSavedWithItsMaster()
+        {
+            Func<AppointmentItem, string>[] makeId = {
+                o => { using (AppointmentItemWrapper910SP2 w = new AppointmentItemWrapper910SP2(o)) { string id = w.BriravexEntryID; w.Save(); return id; } },
+                o => { using (AppointmentItemWrapper910SP3 w = new AppointmentItemWrapper910SP3(o)) { string id = w.BriravexEntryID; w.Save(); return id; } },
+                o => { using (AppointmentItemWrapper920 w = new AppointmentItemWrapper920(o)) { string id = w.BriravexEntryID; w.SetBriravexID(); w.Save(); return id; } },
+                o => { using (AppointmentItemWrapper920RU5 w = new AppointmentItemWrapper920RU5(o)) { string id = w.BriravexEntryID; w.SetBriravexID(); w.Save(); return id; } } };
+            foreach (Func<AppointmentItem, string> make in makeId)
+            {
+                AppointmentItem occurrence = Occurrence(), master = (AppointmentItem)occurrence.Parent;
+                Assert.Equal(make(occurrence), Helpers.Id(master));
+                Assert.True(master.Saved);
+            }
+        }
+
+        [Fact]
+        public void AnOccurrencesUnsavedChangeLeavesTheBookingUnsaved()
+        {
+            AppointmentItem occurrence = Occurrence();
+            occurrence.Subject = "Moved";
+            using (AppointmentItemWrapper920 wrapper = new AppointmentItemWrapper920(occurrence))
+                Assert.False(wrapper.Saved);
+            using (AppointmentItemWrapper920RU5 wrapper = new AppointmentItemWrapper920RU5(occurrence))
+                Assert.False(wrapper.Saved);
+        }
+
+        [Fact]
+        public void Stamp910SP2IsTheSameFromAnOccurrenceAndItsMasterAndTheOrganizerIsNoGuest()
+        {
+            AppointmentItem occurrence = Occurrence();
+            using (AppointmentItemWrapper910SP2 fromOccurrence = new AppointmentItemWrapper910SP2(occurrence))
+            using (AppointmentItemWrapper910SP2 fromMaster = new AppointmentItemWrapper910SP2(occurrence.Parent))
+            {
+                fromOccurrence.TriggerStampChanged();
+                Assert.False(fromMaster.TriggerStampChanged());
+                Assert.False(fromMaster.OpenedByGuest);
+            }
         }
     }
 }
