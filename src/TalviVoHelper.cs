@@ -142,8 +142,11 @@ namespace TalviVo
                             {
                                 lock (_deletedQ)
                                 {
-                                    if (!_deletedQ.TryGetValue(key, out item) || (DateTime.Now - item.Added).TotalMilliseconds <= m_DeleteTimeout)
+                                    if (!_deletedQ.TryGetValue(key, out item)
+                                        || (DateTime.Now - item.Added).TotalMilliseconds <= m_DeleteTimeout)
+                                    {
                                         continue;
+                                    }
                                     _deletedQ.Remove(key);
                                 }
                                 helper.ProcessRSDeleteInternal(item.Item);
