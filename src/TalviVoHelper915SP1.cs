@@ -376,7 +376,7 @@ namespace TalviVo
             // For a recurring item, the recurrence page is posted before the update page. Its
             // reply supplies the schedule ID, and it reports whether the server already sent the
             // notification.
-            if (((Outlook._AppointmentItem)i.Item).IsRecurring)
+            if (i.Item.IsRecurring)
             {
               q = i.GetQuery (new WebSubmitter920RU5 (RsBaseURL, OL_SAVE_RECUR_PAGE));
               q.AddItem ("DisplayAllErrors", true);
@@ -453,10 +453,10 @@ namespace TalviVo
 
         q.AddItem("OlID", i.BriravexEntryID);
         q.AddItem("SchedID", i.RsSchedId);
-        q.AddItem("RecurrenceState", (int)((Outlook._AppointmentItem)i.Item).RecurrenceState);
+        q.AddItem("RecurrenceState", (int)i.Item.RecurrenceState);
         q.AddItem("State", i.IsNew ? "New" : "Upd");
-        q.AddItem("Start", FormatSQLDateTime(((Outlook._AppointmentItem)i.Item).Start));
-        q.AddItem("End", FormatSQLDateTime(((Outlook._AppointmentItem)i.Item).End));
+        q.AddItem("Start", FormatSQLDateTime(i.Item.Start));
+        q.AddItem("End", FormatSQLDateTime(i.Item.End));
         q.AddItem("EmailFlags", EmailFlags);
 
         if (inplaceEdit)
@@ -788,7 +788,7 @@ namespace TalviVo
             log.InfoFormat("ParseOutput() OL_AllowMergeLocation = {0}", allowLocMerge);
             log.InfoFormat("ParseOutput() OL_TextDelimiter = {0}", delim);
             // preserve user entered text in location w/generated location text
-            location = ParseLocation(((Outlook._AppointmentItem) i.Item).Location, location, delim);
+            location = ParseLocation(i.Item.Location, location, delim);
           }
 
           if (i.Location != location)
@@ -1141,16 +1141,16 @@ namespace TalviVo
     /// <param name="i">The i.</param>
     internal static void DumpItemProperties (AppointmentItemWrapper920RU5 i)
     {
-      using (ComWrapper920RU5<Outlook.ItemProperties> itemProps = new ComWrapper920RU5<Outlook.ItemProperties> (((Outlook._AppointmentItem)i.Item).ItemProperties))
+      using (ComWrapper920RU5<Outlook.ItemProperties> itemProps = new ComWrapper920RU5<Outlook.ItemProperties> (i.Item.ItemProperties))
       {
 
-        Microsoft.Office.Interop.Outlook.PropertyAccessor pa = ((Outlook._AppointmentItem)i.Item).PropertyAccessor;
+        Microsoft.Office.Interop.Outlook.PropertyAccessor pa = i.Item.PropertyAccessor;
 
         log.InfoFormat ("PidLidMeetingType, dispidMeetingType = {0}",
                         pa.GetProperty("http://schemas.microsoft.com/mapi/id/{6ED8DA90-450B-101B-98DA-00AA003F1305}/00260003"));
 
-        log.InfoFormat ("MeetingStatus = {0} => IsGuest ? {1}", ((Outlook._AppointmentItem)i.Item).MeetingStatus,
-          ((Outlook._AppointmentItem) i.Item).MeetingStatus >
+        log.InfoFormat ("MeetingStatus = {0} => IsGuest ? {1}", i.Item.MeetingStatus,
+          i.Item.MeetingStatus >
           Outlook.OlMeetingStatus.olMeeting);
 
         log.Info (DumpItemProperties (itemProps));

@@ -34,19 +34,7 @@ namespace Microsoft.Office.Interop.Outlook
         }
     }
 
-    public interface _AppointmentItem
-    {
-        bool IsRecurring { get; }
-        OlRecurrenceState RecurrenceState { get; }
-        DateTime Start { get; set; }
-        DateTime End { get; set; }
-        string Location { get; set; }
-        OlMeetingStatus MeetingStatus { get; set; }
-        ItemProperties ItemProperties { get; }
-        PropertyAccessor PropertyAccessor { get; }
-    }
-
-    public class AppointmentItem : ComObject, _AppointmentItem
+    public class AppointmentItem : ComObject
     {
         static AppointmentItem() { Register(); }
 
