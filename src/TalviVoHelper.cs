@@ -573,13 +573,13 @@ namespace TalviVo
             bool suppressMessage = false;
 
             // All five conditions must hold to suppress: the same page as the previous reply, a
-            // javascript-fired event, the tabs page, response code 8, and the same code as the
+            // javascript-fired event, the tabs page, response code ERROR, and the same code as the
             // previous response. Only ERROR and WARNING text is suppressed; the other flags still
             // add their messages.
             if (page == m_PreviousProcessedPage &&
                 m_JavaScriptFiredEvent &&
                 page == OL_TABS &&
-                state == 8 &&
+                state == (int)eOLDataState920RU5.ERROR &&
                 state == m_PreviousResponse)
             {
                 suppressMessage = true;
@@ -1137,11 +1137,11 @@ namespace TalviVo
                 log.InfoFormat("PidLidMeetingType, dispidMeetingType = {0}", 
                     accessor.GetProperty("http://schemas.microsoft.com/mapi/id/{6ED8DA90-450B-101B-98DA-00AA003F1305}/00260003"));
 
-                // The item is logged as a guest when MeetingStatus is above olMeeting (1), that
-                // is, a received or canceled state.
+                // The item is logged as a guest when MeetingStatus is above olMeeting, that is, a
+                // received or canceled state.
                 log.InfoFormat("MeetingStatus = {0} => IsGuest ? {1}", 
                     i.Item.MeetingStatus, 
-                    (int)i.Item.MeetingStatus > 1);
+                    i.Item.MeetingStatus > Outlook.OlMeetingStatus.olMeeting);
                 
                 log.Info(DumpItemProperties(myProps));
             }
