@@ -313,13 +313,7 @@ namespace TalviVo
 
         private string GetString(string key)
         {
-            string ret = null;
-
-            if (ret == null)
-            {
-                ret = getByDASL<string>(USER_PROPERTY_SCHEMA + key);
-            }
-            return ret;
+            return getByDASL<string>(USER_PROPERTY_SCHEMA + key);
         }
         private int GetInt(string key)
         {

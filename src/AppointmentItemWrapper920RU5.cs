@@ -200,7 +200,7 @@ namespace TalviVo
                     Item.Location = value;
                     // Marks the item dirty so Save writes it; the flag is never reset here, so
                     // once set it stays set.
-                    m_PropertiesChanged = m_PropertiesChanged || true;
+                    m_PropertiesChanged = true;
                 }
             }
         }
@@ -276,14 +276,13 @@ namespace TalviVo
 
         private T getByDASL<T>(string dasl, ComWrapper920RU5<PropertyAccessor> pa)
         {
-            T ret;
-            ret = default(T);
+            T ret = default(T);
 
             try
             {
                 // Any failure, such as the property not existing or a type mismatch, leaves
                 // default(T): null for strings, 0 for numbers, DateTime.MinValue for dates.
-                ret = (T)(object)pa.Item.GetProperty(dasl);
+                ret = (T)pa.Item.GetProperty(dasl);
             }
             catch { }
             return ret;
@@ -320,9 +319,7 @@ namespace TalviVo
 
         private string GetString(string key)
         {
-            string ret = null;
-            if (ret == null) ret = getByDASL<string>(USER_PROPERTY_SCHEMA + key);
-            return ret;
+            return getByDASL<string>(USER_PROPERTY_SCHEMA + key);
         }
         private int GetInt(string key)
         {

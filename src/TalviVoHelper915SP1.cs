@@ -742,7 +742,7 @@ namespace TalviVo
       // This keeps the icon with the lower numeric value: Hand (0x10), then Exclamation (0x30),
       // then Asterisk (0x40). An error therefore outranks a warning, which outranks information.
       // For example, Exclamation followed by ERROR ends as Hand.
-      return (int)current <= (int)requested ? current : requested;
+      return current <= requested ? current : requested;
     }
 
     /// <summary>
