@@ -55,19 +55,19 @@ namespace TalviVo
         internal WebSubmitter920RU5 GetQuery(WebSubmitter920RU5 submitter, OlRecurrenceState recurState, DateTime itemStart)
         {
             // If there are no exceptions, the appointment start is submitted as the original date.
-            DateTime currDate = itemStart;
+            DateTime originalDate = itemStart;
             for (int i = 1; i <= Count; ++i)
             {
                 using (ExceptionWrapper920RU5 xw = new ExceptionWrapper920RU5(Item[i]))
                 {
                     log.Info("GetQuery enter");
-                    // The exception may move currDate forward by ref, so the last one handled
+                    // The exception may move originalDate forward by ref, so the last one handled
                     // decides the final original date.
-                    submitter = xw.GetQuery(submitter, i, recurState, itemStart, ref currDate); 
+                    submitter = xw.GetQuery(submitter, i, recurState, itemStart, ref originalDate); 
                     log.Info("GetQuery exit");
                 }
             }
-            submitter.AddItem("OriginalDate", TalviVoHelper915SP1.FormatSQLDate(currDate));
+            submitter.AddItem("OriginalDate", TalviVoHelper915SP1.FormatSQLDate(originalDate));
             return submitter;
         }
     }

@@ -31,22 +31,22 @@ namespace TalviVo {
         }
 
         /// <summary>
-        /// Each exception may move firstDeleted through the ref argument, and the final value is
+        /// Each exception may move originalDate through the ref argument, and the final value is
         /// sent as OriginalDate.
         /// </summary>
         internal WebSubmitter920RU5 GetQuery(WebSubmitter920RU5 submitter, Outlook.OlRecurrenceState recurState,
             DateTime itemStart) {
             // If no exception changes it, OriginalDate stays the item's own start.
-            DateTime firstDeleted = itemStart;
+            DateTime originalDate = itemStart;
 
             for ( int i = 1; i <= Count; i++ ) {
                 using ( ExceptionWrapper920RU5 exc = new ExceptionWrapper920RU5( Item[i] ) ) {
                     log.Info( "GetQuery enter" );
-                    submitter = exc.GetQuery( submitter, i, recurState, itemStart, ref firstDeleted );
+                    submitter = exc.GetQuery( submitter, i, recurState, itemStart, ref originalDate );
                     log.Info( "GetQuery exit" );
                 }
             }
-            submitter.AddItem( "OriginalDate", TalviVoHelper920RU5.FormatSQLDate( firstDeleted ) );
+            submitter.AddItem( "OriginalDate", TalviVoHelper920RU5.FormatSQLDate( originalDate ) );
             return submitter;
         }
 

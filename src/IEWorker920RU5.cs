@@ -84,12 +84,12 @@ namespace TalviVo
 
             thread.SetApartmentState(ApartmentState.STA);
             thread.Name = "IEReAuthWorkerThread";
-            log.Info("ProcessRSDelete() starting the new ReAuth thread.");
+            log.Info("PostReAuth() starting the new ReAuth thread.");
             thread.Start();
 
             // wait for the worker thread to exit
             thread.Join();
-            log.Info("ProcessRSDelete() ReAuth thread has terminated.");
+            log.Info("PostReAuth() ReAuth thread has terminated.");
 
             // m_Result keeps whatever the last handler wrote and stays null if no handler ran.
             log.Info(m_Result);

@@ -376,7 +376,7 @@ namespace TalviVo
     private bool UpdateRS(string page, AppointmentItemWrapper910SP3 i)
     {
       bool update = false;
-      log.Info("UpdtRS() enter");
+      log.Info("UpdateRS() enter");
       WebSubmitter910SP3 ws = i.GetQuery(new WebSubmitter910SP3(TalviVoHelper910SP3.RsBaseURL, page));
       string buf = ws.GetParamData();
       // Posts only when the parameters differ from the last update post. Identical repeated
@@ -386,12 +386,12 @@ namespace TalviVo
         m_LastPostString = buf;
         PostRS(ws);
       }
-      log.Info("UpdtRS() exit");
+      log.Info("UpdateRS() exit");
       return update;
     }
     private void UpdateRecurRS(string page, AppointmentItemWrapper910SP3 i)
     {
-      log.Info("UpdtRecurRS() enter");
+      log.Info("UpdateRecurRS() enter");
       WebSubmitter910SP3 ws = i.GetQuery(new WebSubmitter910SP3(TalviVoHelper910SP3.RsBaseURL, page));
       string buf = ws.GetParamData();
       // Uses its own last-post record, separate from UpdateRS, so a recurrence post and an update
@@ -401,7 +401,7 @@ namespace TalviVo
         m_LastRecurPostString = buf;
         PostRS(ws);
       }
-      log.Info("UpdtRecurRS() exit");
+      log.Info("UpdateRecurRS() exit");
     }
     private void PostRS(WebSubmitter910SP3 submitter)
     {

@@ -428,7 +428,7 @@ namespace TalviVo
         bool UpdateRS(string page, AppointmentItemWrapper920RU5 i)
         {
             bool isUpdated = false;
-            log.Info("UpdtRS() enter");
+            log.Info("UpdateRS() enter");
 
             WebSubmitter920RU5 submitter = i.GetQuery(new WebSubmitter920RU5(TalviVoHelper915SP1.RsBaseURL, page));
             string buffer = submitter.GetParamData();
@@ -439,7 +439,7 @@ namespace TalviVo
                 PostRS(submitter);
             }
 
-            log.Info("UpdtRS() exit");
+            log.Info("UpdateRS() exit");
             return isUpdated;
         }
 
@@ -448,7 +448,7 @@ namespace TalviVo
         /// </summary>
         void UpdateRecurRS(string page, AppointmentItemWrapper920RU5 i)
         {
-            log.Info("UpdtRecurRS() enter");
+            log.Info("UpdateRecurRS() enter");
 
             WebSubmitter920RU5 submitter = i.GetQuery(new WebSubmitter920RU5(TalviVoHelper915SP1.RsBaseURL, page));
             string buffer = submitter.GetParamData();
@@ -459,7 +459,7 @@ namespace TalviVo
                 PostRS(submitter);
             }
 
-            log.Info("UpdtRecurRS() exit");
+            log.Info("UpdateRecurRS() exit");
         }
 
         /// <summary>

@@ -289,7 +289,7 @@ namespace TalviVo
         private bool UpdateRS(string page, AppointmentItemWrapper920RU5 item)
         {
             bool changed = false;
-            log.Info("UpdtRS() enter");
+            log.Info("UpdateRS() enter");
             WebSubmitter920RU5 submitter = item.GetQuery(new WebSubmitter920RU5(TalviVoHelper920RU5.RsBaseURL, page));
             string postData = submitter.GetParamData();
             // Both are null on the first call, so the first post always happens.
@@ -300,7 +300,7 @@ namespace TalviVo
                 submitter.URL = submitter.URL + "?" + postData;
                 this.PostRS(submitter);
             }
-            log.Info("UpdtRS() exit");
+            log.Info("UpdateRS() exit");
             return changed;
         }
 

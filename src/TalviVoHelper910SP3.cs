@@ -846,7 +846,7 @@ namespace TalviVo
 			// Outlook collections are 1-based. Each property is released before the next is read.
 			for (Int32 index = 1; index <= props.Item.Count; index++)
 			{
-				using (ComWrapper910SP3<ItemProperty> ip910SP3 = new ComWrapper910SP3<ItemProperty>(props.Item[index]))
+				using (ComWrapper910SP3<ItemProperty> ip = new ComWrapper910SP3<ItemProperty>(props.Item[index]))
 				{
 					String itemName = "[Unknown]";
 					Object itemValue = itemName;
@@ -855,13 +855,13 @@ namespace TalviVo
 					// place so the dump continues.
 					try
 					{
-						itemName = ip910SP3.Item.Name;
+						itemName = ip.Item.Name;
 					}
 					catch (Exception) { }
 
 					try
 					{
-						itemValue = ip910SP3.Item.Value;
+						itemValue = ip.Item.Value;
 					}
 					catch (Exception) { }
 
@@ -878,20 +878,20 @@ namespace TalviVo
 
 			for (Int32 index = 1; index <= props.Item.Count; index++)
 			{
-				using (ComWrapper910SP3<UserProperty> up910SP3 = new ComWrapper910SP3<UserProperty>(props.Item[index]))
+				using (ComWrapper910SP3<UserProperty> up = new ComWrapper910SP3<UserProperty>(props.Item[index]))
 				{
 					String itemName = "[Unknown]";
 					Object itemValue = itemName;
 
 					try
 					{
-						itemName = up910SP3.Item.Name;
+						itemName = up.Item.Name;
 					}
 					catch (Exception) { }
 
 					try
 					{
-						itemValue = up910SP3.Item.Value;
+						itemValue = up.Item.Value;
 					}
 					catch (Exception) { }
 

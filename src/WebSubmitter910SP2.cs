@@ -226,8 +226,8 @@ namespace TalviVo
       {
         // For GET the encoded parameters go in the query string, e.g. "page.asp?a=1&b=x+y", and no
         // body is sent.
-        string full_url = GetParamData();
-        Uri uri = new Uri(url + "?" + full_url);
+        string parameters = GetParamData();
+        Uri uri = new Uri(url + "?" + parameters);
         submit = (HttpWebRequest)WebRequest.Create(uri);
         submit.Method = "GET";
       }

@@ -247,10 +247,10 @@ namespace TalviVo {
 			}
 			else // *** GET or FORM GET Operation
 			{
-				string lcCrLf = this.GetParamData();			
+				string parameters = this.GetParamData();			
 				// The query string is built from the current items on every call. With no items
 				// the URL ends in a bare "?".
-				Uri oUri = new Uri(this.url + "?" + lcCrLf);
+				Uri oUri = new Uri(this.url + "?" + parameters);
 				Http = (HttpWebRequest)WebRequest.Create(oUri);
 				Http.Method = "GET";                
 			}
